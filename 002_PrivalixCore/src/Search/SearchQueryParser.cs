@@ -106,7 +106,8 @@ public static class SearchQueryParser
                 continue;
             }
 
-            if (char.IsWhiteSpace(c) && !inQuotes)
+            // An unclosed quote runs to the end of the text.
+            if (i == text.Length || (char.IsWhiteSpace(c) && !inQuotes))
             {
                 if (current.Length > 0) yield return (current.ToString(), quotedWhole);
                 current.Clear();
