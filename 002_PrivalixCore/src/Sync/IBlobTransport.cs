@@ -12,8 +12,8 @@ public interface IBlobTransport
     Task<bool> HasBlobAsync(string sha256, CancellationToken token = default);
     Task UploadBlobAsync(string sha256, byte[] encryptedContent, CancellationToken token = default);
 
-    /// <summary>Returns the ciphertext; callers decrypt it with the master key.</summary>
-    Task<byte[]> DownloadBlobAsync(string sha256, CancellationToken token = default);
+    /// <summary>Returns the ciphertext, or null when the server does not have it; callers decrypt it with the master key.</summary>
+    Task<byte[]?> DownloadBlobAsync(string sha256, CancellationToken token = default);
 
     /// <summary>
     /// Servers created before content addressing may only expose the old

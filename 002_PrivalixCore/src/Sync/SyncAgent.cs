@@ -101,6 +101,9 @@ public sealed class SyncAgent
             }
             foreach (var record in page.Records)
             {
+                // The cursor moves past every record before any check, so skipped records are
+                // passed too and a record that cannot be read is not fetched again on every pass.
+                since = System.Math.Max(since, record.Sequence);
                 if (!SyncCodec.TryDecrypt(_recordKey, record.NoteId, record.Payload, out var payload)
                     || payload == null || !SyncCodec.IsAuthentic(record, payload))
                 {
@@ -128,9 +131,6 @@ public sealed class SyncAgent
                     case ApplyOutcome.Updated: pulled++; break;
                     case ApplyOutcome.ConflictCopy: conflicts++; break;
                 }
-                // The cursor moves past every record, skipped ones too, so a record that cannot be
-                // read is not fetched again on every pass.
-                since = System.Math.Max(since, record.Sequence);
             }
             // Saved after every page, so a pass that fails halfway resumes after the last
             // completed page.

@@ -4,6 +4,11 @@ namespace Privalix.Core.Sync;
 
 public sealed record SyncState(long Sequence, int NoteCount);
 
+/// <summary>One note's record as the server keeps it; Payload is the sealed <see cref="SyncPayload"/>.</summary>
+public sealed record SyncRecord(string NoteId, long Sequence, int Version, bool Deleted, string Payload, DateTimeOffset UpdatedAt);
+
+public enum PushOutcome { Stored, Conflict, Rejected }
+
 public sealed record PushResult(PushOutcome Outcome, SyncRecord? Current, string Message);
 
 public sealed record RecordPage(long Sequence, IReadOnlyList<SyncRecord> Records, bool HasMore);

@@ -8,7 +8,7 @@ public sealed record SyncReport(
     int ConflictCopies,
     int Failed,
     long Sequence,
-    string? Message)
+    string? Message = null)
 {
     /// <summary>
     /// Failed is left out, so a pass where every item failed still counts as nothing happened.
