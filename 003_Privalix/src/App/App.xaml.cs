@@ -184,7 +184,7 @@ namespace Privalix.App
                 await Updates.DownloadAsync(result.Manifest);
                 // Install on exit without relaunch unless something else asked for one.
                 _installUpdateOnExit = true;
-                _main?.NotifyUpdateReady(result.Manifest.Version);
+                _main?.NotifyUpdateReady(result.Manifest.Version.ToString());
             }
             catch (Exception ex)
             {
@@ -228,10 +228,14 @@ namespace Privalix.App
 
         private void OnMainClosed(object? sender, EventArgs e)
         {
-            _vault?.Dispose();
-            _vault = null;
+            // The vault stays open: OnExit pushes the last changes first and disposes it after.
             Shutdown();
         }
+
+        /// <summary>
+        /// True once the exit has begun, and when no App is current.
+        /// </summary>
+        public static bool IsShuttingDown => (Current as App)?._shuttingDown ?? true;
 
         protected override void OnExit(ExitEventArgs e)
         {

@@ -1,6 +1,4 @@
 using Privalix.Client;
-using Privalix.Core.Configuration;
-using Privalix.Core.Network;
 
 namespace Privalix.App.Services;
 

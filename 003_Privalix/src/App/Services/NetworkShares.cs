@@ -368,3 +368,18 @@ public static partial class NetworkShares
     [System.Text.RegularExpressions.GeneratedRegex(@"^(\d+\.\d+\.\d+\.\d+)\s+(\S+)\s+(\S+)\s+(\S+)", System.Text.RegularExpressions.RegexOptions.Compiled)]
     private static partial System.Text.RegularExpressions.Regex TailscaleLine();
 }
+
+/// <summary>A machine offered for connection: its name, its address and its operating system (lower case, or "unknown").</summary>
+public sealed record NasDevice(string Name, string Address, string Os)
+{
+    private static readonly string[] StorageNameHints =
+        ["nas", "synology", "diskstation", "qnap", "truenas", "freenas", "unraid", "openmediavault", "omv", "storage"];
+
+    /// <summary>How much the machine looks like network storage; higher is listed first.</summary>
+    public int NasScore =>
+        (StorageNameHints.Any(hint => Name.Contains(hint, StringComparison.OrdinalIgnoreCase)) ? 2 : 0)
+        + (Os is "linux" or "freebsd" ? 1 : 0);
+}
+
+/// <summary>The outcome of one connection attempt, its message for the person, the shares found and the Windows error code.</summary>
+public sealed record ConnectResult(ConnectOutcome Outcome, string? Message, IReadOnlyList<string> Shares, int ErrorCode);

@@ -2,6 +2,7 @@ using System.IO;
 using System.Windows;
 using Microsoft.Win32;
 using Privalix.Client;
+using Privalix.Core.Import;
 using Privalix.Core.Vault;
 using Privalix.App.Views;
 
@@ -71,6 +72,27 @@ public sealed class WpfShell : IDesktopShell
         return Task.FromResult<IReadOnlyList<string>>(dialog.ShowDialog(_owner) == true ? dialog.FileNames : Array.Empty<string>());
     }
 
+    /// <summary>Lets the user pick Markdown files to import; a cancelled dialog gives an empty list.</summary>
+    public Task<IReadOnlyList<string>> PickMarkdownFilesAsync()
+    {
+        var dialog = new OpenFileDialog
+        {
+            Title = "İçe aktarılacak Markdown dosyalarını seç",
+            Multiselect = true,
+            Filter = "Markdown|*.md;*.markdown;*.txt|Tüm dosyalar|*.*",
+        };
+        return Task.FromResult<IReadOnlyList<string>>(dialog.ShowDialog(_owner) == true ? dialog.FileNames : Array.Empty<string>());
+    }
+
+    public Task<string?> PickFolderAsync(string title)
+    {
+        var dialog = new OpenFolderDialog { Title = title };
+        return Task.FromResult(dialog.ShowDialog(_owner) == true ? dialog.FolderName : null);
+    }
+
+    public Task<DuplicateDecision> AskDuplicateAsync(DuplicateQuestion question)
+        => Task.FromResult(Dialogs.AskDuplicate(_owner, question));
+
     /// <summary>Asks where to save an export.</summary>
     public Task<string?> PickSavePathAsync(string suggestedFileName)
     {
@@ -112,8 +134,8 @@ public sealed class WpfShell : IDesktopShell
         return Task.FromResult<RestoredVersion?>(result);
     }
 
-    /// <summary>Whether the WPF application is gone.</summary>
-    public bool IsShuttingDown => Application.Current is null;
+    /// <summary>Whether the WPF application is gone or shutting down.</summary>
+    public bool IsShuttingDown => App.IsShuttingDown;
 
     public bool IsDarkTheme => ThemeManager.IsDark;
 

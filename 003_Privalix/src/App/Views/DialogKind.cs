@@ -5,8 +5,6 @@ using MediaBrushes = System.Windows.Media.Brushes;
 using Colors = System.Windows.Media.Colors;
 using FontFamily = System.Windows.Media.FontFamily;
 using Point = System.Windows.Point;
-using Privalix.App.Themes;
-using Privalix.App.ViewModels;
 
 namespace Privalix.App.Views;
 

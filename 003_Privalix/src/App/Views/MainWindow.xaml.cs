@@ -277,12 +277,12 @@ public partial class MainWindow : Window
             mi.Click += (_, _) => _viewModel.SortMode = sort;
             menu.Items.Add(mi);
         }
-        Item("Son güncellenen üstte", NoteSort.UpdatedDescending);
-        Item("En eski güncelleme üstte", NoteSort.UpdatedAscending);
-        Item("Son oluşturulan üstte", NoteSort.CreatedDescending);
-        Item("İlk oluşturulan üstte", NoteSort.CreatedAscending);
-        Item("Başlığa göre (A→Z)", NoteSort.TitleAscending);
-        Item("Başlığa göre (Z→A)", NoteSort.TitleDescending);
+        Item("Son güncellenen üstte", NoteSort.PinnedThenUpdated);
+        Item("En eski güncelleme üstte", NoteSort.UpdatedAsc);
+        Item("Son oluşturulan üstte", NoteSort.CreatedDesc);
+        Item("İlk oluşturulan üstte", NoteSort.CreatedAsc);
+        Item("Başlığa göre (A→Z)", NoteSort.TitleAsc);
+        Item("Başlığa göre (Z→A)", NoteSort.TitleDesc);
     }
 
     private void TagsBox_LostFocus(object sender, RoutedEventArgs e)
@@ -401,8 +401,8 @@ public partial class MainWindow : Window
         var text = BodyBox.Text;
         // Scanning back from caret-1 finds the newline that ends the previous line, so lineStart
         // is the first character of the caret's line; with no newline, LastIndexOf returns -1 and
-        // lineStart is 0.
-        int lineStart = text.LastIndexOf('\n', System.Math.Max(0, caret - 1)) + 1;
+        // lineStart is 0. A caret at 0 is on the first line even when the body starts with '\n'.
+        int lineStart = caret == 0 ? 0 : text.LastIndexOf('\n', caret - 1) + 1;
         var line = text[lineStart..caret];
         var content = line.TrimStart();
         // The indent is the leading whitespace that TrimStart removed, so a continued item keeps
@@ -527,7 +527,7 @@ public partial class MainWindow : Window
         var text = BodyBox.Text;
         var start = BodyBox.SelectionStart;
         var end = start + BodyBox.SelectionLength;
-        var lineStart = text.LastIndexOf('\n', System.Math.Max(0, start - 1)) + 1;
+        var lineStart = start == 0 ? 0 : text.LastIndexOf('\n', start - 1) + 1;
         var lineEnd = text.IndexOf('\n', end);
         if (lineEnd < 0)
         {

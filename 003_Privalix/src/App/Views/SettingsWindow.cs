@@ -57,9 +57,6 @@ public partial class SettingsWindow : Window
 
     #region Privalix Bulut
 
-    /// <summary>Where Privalix Bulut lives. One address, baked by the build.</summary>
-    public const string CloudServerUrl = "https://sync.privalix.vendor.example";
-
     /// <summary>The one place to buy a subscription.</summary>
     public const string CloudPurchaseUrl = "https://privalix.vendor.example/bulut";
 
@@ -68,10 +65,10 @@ public partial class SettingsWindow : Window
     private const string PolarPortalUrl = "https://polar.sh/vendor-org/portal";
 
     /// <summary>
-    /// Each call builds a new client authenticated with a token derived from the master key;
-    /// callers own and dispose it.
+    /// Each call builds a new client for the settings' cloud address, authenticated with a token
+    /// derived from the master key; callers own and dispose it.
     /// </summary>
-    private SyncClient CloudClient() => new(CloudServerUrl, SyncProtocol.AuthToken(_vault.Keys.MasterKey));
+    private SyncClient CloudClient() => new(_settings.SyncServerUrl, SyncProtocol.AuthToken(_vault.Keys.MasterKey));
 
     private void InitialiseSyncSection()
     {
@@ -170,7 +167,7 @@ public partial class SettingsWindow : Window
             using var client = CloudClient();
             // The handoff is created for this server so the code embeds where the other device
             // must fetch the sealed key.
-            var handoff = PairingHandoff.New(CloudServerUrl);
+            var handoff = PairingHandoff.New(_settings.SyncServerUrl);
             await client.PutPairingBoxAsync(handoff.Slot, handoff.SealMasterKey(_vault.Keys.MasterKey));
             code = handoff.ToQrText();
         }
@@ -194,7 +191,7 @@ public partial class SettingsWindow : Window
         // The first attempt never transfers; moving an already-bound license is only tried after
         // the person confirms it below.
         var outcome = await OpenCloudAccountAsync(key.Trim(), transfer: false);
-        if (outcome == SyncClient.AccountOutcome.Taken)
+        if (outcome == SyncClient.AccountOutcome.AlreadyInUse)
         {
             // Either someone else's key or the owner created another account; the code of the
             // other account gets them in.
@@ -232,15 +229,15 @@ public partial class SettingsWindow : Window
         }
         // Only these three outcomes mean the account is usable; a null outcome was already
         // reported by OpenCloudAccountAsync, so it returns silently.
-        if (outcome is not (SyncClient.AccountOutcome.Created or SyncClient.AccountOutcome.Existing
+        if (outcome is not (SyncClient.AccountOutcome.Created or SyncClient.AccountOutcome.AlreadyOpen
             or SyncClient.AccountOutcome.Transferred))
         {
             if (outcome is { } failed)
             {
                 Dialogs.Error(this, failed switch
                 {
-                    SyncClient.AccountOutcome.Taken => "Bu lisans başka bir Privalix hesabında kullanılıyor.",
-                    SyncClient.AccountOutcome.Expired => "Bu lisansın süresi dolmuş.",
+                    SyncClient.AccountOutcome.AlreadyInUse => "Bu lisans başka bir Privalix hesabında kullanılıyor.",
+                    SyncClient.AccountOutcome.NotActive => "Bu lisansın süresi dolmuş.",
                     SyncClient.AccountOutcome.TransferCooldown =>
                         "Bu abonelik son 7 gün içinde zaten taşınmış. Bir süre sonra yeniden dene ya da info@vendor.example'a yaz.",
                     _ => "Lisans doğrulanamadı. Anahtarı kontrol et.",
@@ -251,7 +248,6 @@ public partial class SettingsWindow : Window
 
         // Settings are saved only after the server accepted the key, so a rejected key leaves sync
         // off.
-        _settings.SyncServerUrl = CloudServerUrl;
         _settings.SyncEnabled = true;
         _settings.CloudLicenseKey = key.Trim();
         _settings.LastEntitlementRefreshUtc = DateTimeOffset.UtcNow;
@@ -273,7 +269,7 @@ public partial class SettingsWindow : Window
         {
             // Account creation needs no session token; the server gets only a hash of the auth
             // token, tying the account to this master key.
-            using var client = new SyncClient(CloudServerUrl, "");
+            using var client = new SyncClient(_settings.SyncServerUrl, "");
             return await client.CreateAccountAsync(
                 SyncProtocol.AuthTokenHash(_vault.Keys.MasterKey), "polar", licenseKey, transfer);
         }
@@ -330,10 +326,9 @@ public partial class SettingsWindow : Window
             return;
         }
 
-        // Counts both the default and the secret scope, so the confirmation reports every note
-        // that will be copied.
-        var count = _vault.Notes.CountIn(Privalix.Core.Model.NoteScope.Default)
-                    + _vault.Notes.CountIn(Privalix.Core.Model.NoteScope.Secret);
+        // Counts the active and the archived notes, the ones VaultImport.CopyNotes copies.
+        var count = _vault.Notes.CountIn(Privalix.Core.Model.NoteScope.Active)
+                    + _vault.Notes.CountIn(Privalix.Core.Model.NoteScope.Archived);
         if (!Dialogs.Confirm(this,
             $"Hesabın bulundu. Bu bilgisayardaki {count} not hesabına aktarılacak ve öbür cihazlarındaki notlarla birleşecek.\n\n"
             + "· Bu bilgisayar için yeni bir kurtarma kodu verilecek.\n"
@@ -456,7 +451,7 @@ public partial class SettingsWindow : Window
         try
         {
             using var client = CloudClient();
-            var agent = new SyncAgent(_vault, client, CloudServerUrl);
+            var agent = new SyncAgent(_vault, client, _settings.SyncServerUrl);
             var report = await agent.SynchroniseAsync();
             SyncStatusText.Text = report.Summary;
             // The sync time is recorded only after success; a failure keeps the previous time.
@@ -530,9 +525,9 @@ public partial class SettingsWindow : Window
             Mouse.OverrideCursor = Cursors.Wait;
             SyncStatusText.Text = "Sunucuya gönderiliyor…";
 
-            using (var client = new SyncClient(CloudServerUrl, SyncProtocol.AuthToken(_vault.Keys.MasterKey)))
+            using (var client = new SyncClient(_settings.SyncServerUrl, SyncProtocol.AuthToken(_vault.Keys.MasterKey)))
             {
-                var agent = new SyncAgent(_vault, client, CloudServerUrl);
+                var agent = new SyncAgent(_vault, client, _settings.SyncServerUrl);
                 var report = await agent.SynchroniseAsync();
                 // A sync that reported a message or any failed item stops the move, since the copy
                 // below would then miss changes only the shared folder holds.
