@@ -14,9 +14,6 @@ namespace Privalix.Desktop.Views;
 /// <summary>Settings: theme, editor, security, backups. Theme and font preview instantly.</summary>
 public partial class SettingsWindow : Window
 {
-    /// <summary>The fixed address of Privalix Bulut.</summary>
-    private const string CloudServerUrl = "https://sync.privalix.valtario.ee";
-
     private const string CloudPurchaseUrl = "https://privalix.valtario.ee/bulut";
     private const string PolarPortalUrl = "https://polar.sh/valtario-ou/portal";
     private readonly PrivalixVault _vault;
@@ -80,11 +77,11 @@ public partial class SettingsWindow : Window
     }
 
     /// <summary>
-    /// A direct client to Privalix Bulut at its fixed address, authenticated with the token derived
+    /// A direct client to Privalix Bulut at the settings' address, authenticated with the token derived
     /// from the master key.
     /// </summary>
     private SyncClient CloudClient() =>
-        new(CloudServerUrl, SyncProtocol.AuthToken(_vault.Keys.MasterKey));
+        new(_settings.SyncServerUrl, SyncProtocol.AuthToken(_vault.Keys.MasterKey));
 
     /// <summary>
     /// Privalix Bulut's own section: whether this computer is switched on for it, the last sync and,
@@ -174,7 +171,7 @@ public partial class SettingsWindow : Window
         try
         {
             using SyncClient client = CloudClient();
-            var handoff = PairingHandoff.New(CloudServerUrl);
+            var handoff = PairingHandoff.New(_settings.SyncServerUrl);
             await client.PutPairingBoxAsync(handoff.Slot, handoff.SealMasterKey(_vault.Keys.MasterKey));
             handoffQr = handoff.ToQrText();
         }
@@ -245,7 +242,6 @@ public partial class SettingsWindow : Window
             return;
         }
 
-        _settings.SyncServerUrl = CloudServerUrl;
         _settings.SyncEnabled = true;
         _settings.CloudLicenseKey = key;
         _settings.LastEntitlementRefreshUtc = DateTimeOffset.UtcNow; // fresh: no immediate second sign-in
@@ -268,7 +264,7 @@ public partial class SettingsWindow : Window
         try
         {
             // No token: the account is created with only the hash of the auth token, never the master key.
-            using var client = new SyncClient(CloudServerUrl, "");
+            using var client = new SyncClient(_settings.SyncServerUrl, "");
             return await client.CreateAccountAsync(SyncProtocol.AuthTokenHash(_vault.Keys.MasterKey), "polar", licenseKey, transfer);
         }
         catch (Exception ex)
@@ -313,7 +309,7 @@ public partial class SettingsWindow : Window
         }
 
         // A DIFFERENT master key: a new notebook is made and the notes are copied into it.
-        int count = _vault.Notes.CountIn(NoteScope.Active) + _vault.Notes.CountIn(NoteScope.Locked);
+        int count = _vault.Notes.CountIn(NoteScope.Active) + _vault.Notes.CountIn(NoteScope.Archived);
         if (!await Dialogs.ConfirmAsync(this,
                 $"Hesabın bulundu. Bu bilgisayardaki {count} not hesabına aktarılacak ve öbür cihazlarındaki notlarla birleşecek.\n\n" +
                 "· Bu bilgisayar için yeni bir kurtarma kodu verilecek.\n" +
@@ -427,7 +423,7 @@ public partial class SettingsWindow : Window
         {
             using SyncClient client = CloudClient();
             var transportclass = client;
-            var agent = new SyncAgent(_vault, transportclass, CloudServerUrl);
+            var agent = new SyncAgent(_vault, transportclass, _settings.SyncServerUrl);
             SyncReport report = await agent.SynchroniseAsync();
             SyncStatusText.Text = report.Summary;
             _settings.LastSyncUtc = DateTimeOffset.UtcNow;
@@ -541,7 +537,7 @@ public partial class SettingsWindow : Window
             }
             else
             {
-                UpdateStatusText.Text = result.State == UpdateState.NoUpdate
+                UpdateStatusText.Text = result.State == UpdateState.UpToDate
                     ? $"Güncel (sürüm {MacUpdates.CurrentVersion.ToString(3)})."
                     : $"Denetlenemedi: {result.Message}";
             }
