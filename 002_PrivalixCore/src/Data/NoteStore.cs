@@ -188,7 +188,7 @@ public sealed class NoteStore
             NoteSort.TitleAsc => "n.IsPinned DESC, n.Title COLLATE NOCASE ASC",
             NoteSort.TitleDesc => "n.IsPinned DESC, n.Title COLLATE NOCASE DESC",
             NoteSort.Relevance when hasSearchText =>
-                "n.IsPinned DESC, bm25(NoteSearch, 10.0, 1.0, 4.0, 2.0) ASC",
+                "n.IsPinned DESC, bm25(NoteSearch, 0.0, 10.0, 1.0, 4.0, 2.0) ASC",
             _ => "n.IsPinned DESC, n.UpdatedAt DESC",
         };
 
@@ -367,7 +367,7 @@ public sealed class NoteStore
     /// </summary>
     public Note CreateWithId(string id, string title, string body,
         DateTimeOffset createdAt, DateTimeOffset updatedAt,
-        string? notebookId = null, bool isPinned = false, bool isArchived = false)
+        string? updatedBy = null, bool isPinned = false, bool isArchived = false, string? notebookId = null)
         => database.Write(connection =>
     {
         var note = new Note
@@ -380,6 +380,7 @@ public sealed class NoteStore
             IsArchived = isArchived,
             CreatedAt = createdAt,
             UpdatedAt = updatedAt,
+            UpdatedBy = updatedBy ?? Environment.MachineName,
         };
 
         using SqliteCommand command = SqliteHelpers.Cmd(connection,

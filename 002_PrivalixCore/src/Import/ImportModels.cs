@@ -17,3 +17,6 @@ public sealed record DuplicateDecision(DuplicateChoice Choice, bool ApplyToAll);
 
 /// <summary>A file that was visited but could not be imported — not a duplicate, a failure.</summary>
 public sealed record ImportSkip(string FilePath, string Reason);
+
+/// <summary>Aynı not zaten varken ne yapılacağı.</summary>
+public enum DuplicateChoice { Skip, Overwrite, Copy }

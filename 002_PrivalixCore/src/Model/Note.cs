@@ -12,6 +12,7 @@ public sealed class Note
     /// A set value marks the note as deleted while it stays stored; null means live.
     /// </summary>
     public DateTimeOffset? DeletedAt { get; set; }
+    public bool IsDeleted => DeletedAt != null;
     public string? Color { get; set; }
     /// <summary>
     /// Starts at 1 for a new note.

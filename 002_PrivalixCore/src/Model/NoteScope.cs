@@ -1,0 +1,10 @@
+namespace Privalix.Core.Model;
+
+/// <summary>Listelenen not kümesi.</summary>
+public enum NoteScope
+{
+    Active,
+    Archived,
+    Trash,
+    All,
+}
