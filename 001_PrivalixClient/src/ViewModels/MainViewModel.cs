@@ -96,9 +96,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         Scopes =
         [
             new ScopeItem("Tüm notlar", "\uE8A5", NoteScope.Active),
-            new ScopeItem("Sabitlenenler", "\uE718", NoteScope.Active, OnlyPinned: true),
+            new ScopeItem("Sabitlenenler", "\uE718", NoteScope.Active, onlyPinned: true),
             new ScopeItem("Arşiv", "\uE7B8", NoteScope.Archived),
-            new ScopeItem("Çöp kutusu", "\uE74D", NoteScope.Trashed)
+            new ScopeItem("Çöp kutusu", "\uE74D", NoteScope.Trash)
         ];
         _selectedScope = Scopes[0];
         // An unknown or corrupt stored sort name falls back to PinnedThenUpdated instead of
@@ -207,7 +207,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     public PrivalixVault Vault => _vault;
 
-    public bool IsTrashView => SelectedScope.Scope == NoteScope.Trashed;
+    public bool IsTrashView => SelectedScope.Scope == NoteScope.Trash;
 
     public string PreviewSource => EditorBody;
 
@@ -357,7 +357,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         Scopes[0].Count = _vault.Notes.CountIn(NoteScope.Active);
         Scopes[1].Count = _vault.Notes.CountPinned();
         Scopes[2].Count = _vault.Notes.CountIn(NoteScope.Archived);
-        Scopes[3].Count = _vault.Notes.CountIn(NoteScope.Trashed);
+        Scopes[3].Count = _vault.Notes.CountIn(NoteScope.Trash);
     }
 
     private void ReloadNotes()
@@ -715,10 +715,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 _ = HandleConflictAsync(edited, result.TheirVersion);
                 break;
 
-            case SaveOutcome.NoteMissing:
-                StatusText = "Not bulunamadı; başka bir bilgisayarda silinmiş olabilir.";
+            case SaveOutcome.NotFound:
                 IsDirty = false;
                 ReloadNotes();
+                StatusText = "Not bulunamadı; başka bir bilgisayarda silinmiş olabilir.";
                 break;
         }
     }
@@ -966,7 +966,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private async Task EmptyTrash()
     {
-        int count = _vault.Notes.CountIn(NoteScope.Trashed);
+        int count = _vault.Notes.CountIn(NoteScope.Trash);
         if (count == 0)
         {
             await _shell.InfoAsync("Çöp kutusu zaten boş.", "Privalix");

@@ -1,0 +1,107 @@
+using Privalix.Client;
+using Privalix.Client.Contracts;
+using Privalix.Client.ViewModels;
+using Privalix.Core.Data;
+using Privalix.Core.Import;
+using Privalix.Core.Model;
+using Privalix.Core.Vault;
+
+namespace Privalix.Tests.Client;
+
+public class ClientRuleTests
+{
+    [Fact]
+    public void Sync_server_address_is_trimmed_and_a_blank_one_is_the_cloud()
+    {
+        var settings = new AppSettings { SyncServerUrl = " http://127.0.0.1:5000/ " };
+        Assert.True(settings.NormaliseSyncServer());
+        Assert.Equal("http://127.0.0.1:5000", settings.SyncServerUrl);
+        Assert.False(settings.NormaliseSyncServer());
+
+        settings.SyncServerUrl = "";
+        Assert.True(settings.NormaliseSyncServer());
+        Assert.Equal(AppSettings.CloudServerUrl, settings.SyncServerUrl);
+
+        Assert.False(settings.CloudActive);
+        CloudJoin.TurnOn(settings);
+        Assert.True(settings.CloudActive);
+        settings.SyncServerUrl = " ";
+        Assert.False(settings.CloudActive);
+    }
+
+    [Theory]
+    [InlineData("kur.exe", true)]
+    [InlineData("Betik.PS1", true)]
+    [InlineData("calistir.sh", true)]
+    [InlineData("rapor.pdf", false)]
+    [InlineData("resim.png", false)]
+    [InlineData("uzantisiz", false)]
+    public void Risky_kinds_are_the_executable_ones(string fileName, bool risky) =>
+        Assert.Equal(risky, TempFileVault.IsRisky(fileName));
+
+    [Fact]
+    public void Temporary_copies_keep_their_names_apart_and_are_cleared()
+    {
+        using var vault = new TempFileVault();
+        string first = vault.Write("not.txt", "bir"u8.ToArray());
+        string second = vault.Write("../not.txt", "iki"u8.ToArray());
+        Assert.NotEqual(first, second);
+        Assert.Equal(("not.txt", "not.txt"), (Path.GetFileName(first), Path.GetFileName(second)));
+        Assert.Equal("bir", File.ReadAllText(first));
+        vault.Clear();
+        Assert.False(File.Exists(first) || File.Exists(second));
+    }
+
+    [Fact]
+    public void A_save_of_a_note_deleted_elsewhere_reports_it_and_drops_the_edit()
+    {
+        using var kit = new ClientKit();
+        Note note = kit.Vault.Notes.Create(null, "Gidecek", "");
+        kit.Model.SelectedNote = kit.Model.Notes.Single();
+        using (PrivalixVault other = kit.OpenOtherSession())
+            other.Notes.DeleteForever([note.Id]);
+
+        kit.Model.EditorBody = "boşuna";
+        kit.Shell.AutoSaveTimer.Tick();
+
+        Assert.StartsWith("Not bulunamadı", kit.Model.StatusText);
+        Assert.False(kit.Model.IsDirty);
+        Assert.Empty(kit.Model.Notes);
+    }
+
+    [Fact]
+    public void A_cancelled_conflict_keeps_the_edit_unsaved()
+    {
+        using var kit = new ClientKit();
+        Note note = kit.Vault.Notes.Create(null, "Ortak", "ilk");
+        kit.Model.SelectedNote = kit.Model.Notes.Single();
+        using (PrivalixVault other = kit.OpenOtherSession())
+        {
+            Note theirs = other.Notes.Get(note.Id)!;
+            theirs.Body = "onların";
+            other.Notes.Save(theirs);
+        }
+
+        kit.Model.EditorBody = "benim";
+        kit.Shell.RefreshTimer.Tick();
+        Assert.True(kit.Model.HasWarning);
+        Assert.Equal("benim", kit.Model.EditorBody);
+
+        kit.Shell.Choice = ChoiceAnswer.Cancel;
+        kit.Shell.AutoSaveTimer.Tick();
+        Assert.True(kit.Model.IsDirty);
+        Assert.Equal("benim", kit.Model.EditorBody);
+        Assert.Equal("onların", kit.Vault.Notes.Get(note.Id)!.Body);
+        Assert.Single(kit.Vault.Notes.AllNoteIds());
+    }
+
+    [Fact]
+    public void The_refresh_poll_is_clamped_and_a_bad_sort_name_falls_back()
+    {
+        using var kit = new ClientKit();
+        kit.Settings.RefreshSeconds = 1;
+        kit.Settings.NoteSort = "Yok";
+        Assert.Equal(NoteSort.PinnedThenUpdated, kit.Model.SortMode);
+        Assert.Equal(TimeSpan.FromSeconds(5), kit.Shell.RefreshTimer.Interval);
+    }
+}
