@@ -47,12 +47,12 @@ public partial class MainWindow : Window
         AddShortcut("Cmd+N", "NewNoteCommand");
         AddShortcut("Ctrl+F", "FocusSearchCommand");
         AddShortcut("Cmd+F", "FocusSearchCommand");
-        AddShortcut("Ctrl+L", "LockMeCommand");
-        AddShortcut("Cmd+L", "LockMeCommand");
-        AddShortcut("Ctrl+E", "ExportCommand");
-        AddShortcut("Cmd+E", "ExportCommand");
-        AddShortcut("Ctrl+H", "OpenHistoryCommand");
-        AddShortcut("Cmd+Shift+H", "OpenHistoryCommand");
+        AddShortcut("Ctrl+L", "LockCommand");
+        AddShortcut("Cmd+L", "LockCommand");
+        AddShortcut("Ctrl+E", "ExportPdfCommand");
+        AddShortcut("Cmd+E", "ExportPdfCommand");
+        AddShortcut("Ctrl+H", "ShowHistoryCommand");
+        AddShortcut("Cmd+Shift+H", "ShowHistoryCommand");
         AddShortcut("Ctrl+P", "TogglePreviewCommand");
         AddShortcut("Cmd+Shift+P", "TogglePreviewCommand");
 
@@ -82,7 +82,7 @@ public partial class MainWindow : Window
     private void AddShortcut(string gesture, string commandPath)
     {
         var binding = new KeyBinding { Gesture = KeyGesture.Parse(gesture) };
-        binding.Bind(KeyBinding.CommandProperty, new Binding(commandPath), this);
+        binding.Bind(KeyBinding.CommandProperty, new Binding("DataContext." + commandPath) { Source = this });
         KeyBindings.Add(binding);
     }
 
@@ -134,7 +134,7 @@ public partial class MainWindow : Window
             [Grid.ColumnProperty] = 1,
             Margin = new Thickness(14, 0, 14, 0),
             MaxWidth = 620,
-            [!TextBox.TextProperty] = new Binding("SearchQuery"),
+            [!TextBox.TextProperty] = new Binding("SearchText"),
             Watermark = "Tüm notlarda ara — içerik, etiket ve ek dosyalar",
             [ToolTip.TipProperty] = "kelime kelime · \"birebir ifade\" · -hariç · etiket:acil · defter:İş"
         };
@@ -175,15 +175,15 @@ public partial class MainWindow : Window
                                 // instead of a fixed label.
                                 Classes = { "icon" },
                                 Content = "⟳",
-                                [!Button.CommandProperty] = new Binding("SyncCommand"),
-                                [!ToolTip.TipProperty] = new Binding("SyncStatus")
+                                [!Button.CommandProperty] = new Binding("SyncNowCommand"),
+                                [!ToolTip.TipProperty] = new Binding("SyncToolTip")
                             },
                             new Button
                             {
                                 Classes = { "icon" },
                                 Content = "◐",
                                 [!Button.CommandProperty] = new Binding("ToggleThemeCommand"),
-                                [!ToolTip.TipProperty] = new Binding("ThemeTip")
+                                [!ToolTip.TipProperty] = new Binding("ThemeToolTip")
                             },
                             new Button
                             {
@@ -197,12 +197,12 @@ public partial class MainWindow : Window
                                         new MenuItem
                                         {
                                             Header = "Markdown dosyalarını içe aktar…",
-                                            [!MenuItem.CommandProperty] = new Binding("ImportFilesCommand")
+                                            [!MenuItem.CommandProperty] = new Binding("ImportMarkdownFilesCommand")
                                         },
                                         new MenuItem
                                         {
                                             Header = "Markdown klasörünü içe aktar…",
-                                            [!MenuItem.CommandProperty] = new Binding("ImportFolderCommand")
+                                            [!MenuItem.CommandProperty] = new Binding("ImportMarkdownFolderCommand")
                                         }
                                     }
                                 }
@@ -211,7 +211,7 @@ public partial class MainWindow : Window
                             {
                                 Classes = { "icon" },
                                 Content = "⤓",
-                                [!Button.CommandProperty] = new Binding("ExportCommand"),
+                                [!Button.CommandProperty] = new Binding("ExportPdfCommand"),
                                 [ToolTip.TipProperty] = "Dışa aktar — PDF / arşiv / yedek"
                             },
                             new Button
@@ -225,7 +225,7 @@ public partial class MainWindow : Window
                             {
                                 Classes = { "icon" },
                                 Content = "🔒",
-                                [!Button.CommandProperty] = new Binding("LockMeCommand"),
+                                [!Button.CommandProperty] = new Binding("LockCommand"),
                                 [ToolTip.TipProperty] = "Kilitle (⌘L)"
                             }
                         }
@@ -252,14 +252,14 @@ public partial class MainWindow : Window
                     // Status takes the star column and trims with an ellipsis. WordCount is sized
                     // to its content but capped at 620 wide.
                     [Grid.ColumnProperty] = 0,
-                    [!TextBlock.TextProperty] = new Binding("Status"),
+                    [!TextBlock.TextProperty] = new Binding("StatusText"),
                     Classes = { "muted" },
                     TextTrimming = TextTrimming.CharacterEllipsis
                 },
                 new TextBlock
                 {
                     [Grid.ColumnProperty] = 1,
-                    [!TextBlock.TextProperty] = new Binding("WordCount"),
+                    [!TextBlock.TextProperty] = new Binding("NoteMetaText"),
                     Classes = { "muted" },
                     TextTrimming = TextTrimming.CharacterEllipsis,
                     MaxWidth = 620
@@ -286,7 +286,7 @@ public partial class MainWindow : Window
         NotebookTree = new TreeView
         {
             Name = "NotebookTree",
-            [!ItemsControl.ItemsSourceProperty] = new Binding("Notebooks"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("NotebookTree"),
             [!TreeView.SelectedItemProperty] = new Binding("SelectedNotebook"),
             Background = Brushes.Transparent,
             Styles =
@@ -404,13 +404,13 @@ public partial class MainWindow : Window
                             {
                                 new TextBlock
                                 {
-                                    [!TextBlock.TextProperty] = new Binding("ListTitle"),
+                                    [!TextBlock.TextProperty] = new Binding("ListHeader"),
                                     FontWeight = FontWeight.SemiBold,
                                     FontSize = 15
                                 },
                                 new TextBlock
                                 {
-                                    [!TextBlock.TextProperty] = new Binding("ListSubtitle"),
+                                    [!TextBlock.TextProperty] = new Binding("ListCount"),
                                     Classes = { "muted" },
                                     VerticalAlignment = VerticalAlignment.Center
                                 }
@@ -464,25 +464,25 @@ public partial class MainWindow : Window
             Flyout = moveFlyout
         };
         // The flyout is not part of the window's visual tree, so its items source cannot inherit a
-        // DataContext. Binding it with moveButton as the anchor makes "MoveTargets" resolve
+        // DataContext. Binding it with moveButton as the anchor makes "NotebookOptions" resolve
         // against the button's DataContext, which is the window's view model.
-        moveFlyout.Bind(MenuFlyout.ItemsSourceProperty, new Binding("MoveTargets"), moveButton);
+        moveFlyout.Bind(MenuFlyout.ItemsSourceProperty, new Binding("DataContext.NotebookOptions") { Source = moveButton });
 
-        var restoreButton = FlatButton("Geri yükle", "RestoreCommand");
+        var restoreButton = FlatButton("Geri yükle", "RestoreNoteCommand");
         // Restore is shown only while the trash view is active. Delete stays visible in every
         // view.
         restoreButton[!Visual.IsVisibleProperty] = new Binding("IsTrashView");
 
-        var deleteButton = FlatButton("Sil", "DeleteCommand");
+        var deleteButton = FlatButton("Sil", "DeleteNoteCommand");
         deleteButton.Classes.Add("danger");
 
         TagsBox = new TextBox
         {
             Name = "TagsBox",
             [Grid.ColumnProperty] = 1,
-            [!TextBox.TextProperty] = new Binding("TagsText"),
+            [!TextBox.TextProperty] = new Binding("EditorTags"),
             Watermark = "virgülle ayır: iş, acil",
-            [!InputElement.IsEnabledProperty] = new Binding("HasSelection")
+            [!InputElement.IsEnabledProperty] = new Binding("IsEditorEnabled")
         };
         // The tags box sends key presses to TagsBox_KeyDown in addition to the Uygula button bound
         // to ApplyTagsCommand.
@@ -494,15 +494,15 @@ public partial class MainWindow : Window
             [Grid.RowProperty] = 0,
             Orientation = Orientation.Horizontal,
             Margin = new Thickness(4, 0, 0, 0),
-            [!Visual.IsVisibleProperty] = new Binding("HasSelection"),
-            [!ToolTip.TipProperty] = new Binding("NotebookPathTip"),
+            [!Visual.IsVisibleProperty] = new Binding("IsEditorEnabled"),
+            [!ToolTip.TipProperty] = new Binding("NotebookPathText"),
             Children =
             {
                 new ItemsControl
                 {
                     // Crumbs come from NotebookPath, and BuildCrumbsPanel supplies their panel.
-                    [!ItemsControl.ItemsSourceProperty] = new Binding("NotebookPath"),
-                    ItemsPanel = new FuncTemplate<Panel?>(BuildCrumbsPanel),
+                    [!ItemsControl.ItemsSourceProperty] = new Binding("NotebookCrumbs"),
+                    ItemsPanel = HorizontalItemsPanel,
                     ItemTemplate = new FuncDataTemplate<NotebookCrumb>((_, _) => BuildCrumb())
                 },
                 new TextBlock
@@ -511,7 +511,7 @@ public partial class MainWindow : Window
                     Classes = { "muted" },
                     VerticalAlignment = VerticalAlignment.Center,
                     Margin = new Thickness(4, 1, 4, 1),
-                    [!Visual.IsVisibleProperty] = new Binding("!NotebookPath.Count")
+                    [!Visual.IsVisibleProperty] = new Binding("!NotebookCrumbs.Count")
                 }
             }
         };
@@ -520,13 +520,13 @@ public partial class MainWindow : Window
         {
             Name = "TitleBox",
             [Grid.RowProperty] = 1,
-            [!TextBox.TextProperty] = new Binding("Title"),
+            [!TextBox.TextProperty] = new Binding("EditorTitle"),
             Watermark = "Başlık",
             FontSize = 20,
             FontWeight = FontWeight.SemiBold,
             BorderThickness = new Thickness(0),
             Background = Brushes.Transparent,
-            [!InputElement.IsEnabledProperty] = new Binding("HasSelection")
+            [!InputElement.IsEnabledProperty] = new Binding("IsEditorEnabled")
         };
 
         // Bold and italic buttons style their own captions after creation, because FormatButton
@@ -542,7 +542,7 @@ public partial class MainWindow : Window
             Orientation = Orientation.Horizontal,
             Spacing = 2,
             Margin = new Thickness(0, 4, 0, 2),
-            [!InputElement.IsEnabledProperty] = new Binding("HasSelection"),
+            [!InputElement.IsEnabledProperty] = new Binding("IsEditorEnabled"),
             Children =
             {
                 boldButton,
@@ -559,7 +559,7 @@ public partial class MainWindow : Window
                 {
                     Classes = { "icon" },
                     Content = "Önizleme",
-                    [!ToggleButton.IsCheckedProperty] = new Binding("IsPreview"),
+                    [!ToggleButton.IsCheckedProperty] = new Binding("IsPreviewVisible"),
                     [ToolTip.TipProperty] = "Biçimlenmiş görünüm (⌘⇧P)"
                 }
             }
@@ -570,7 +570,7 @@ public partial class MainWindow : Window
         {
             Name = "BodyBox",
             [Grid.ColumnProperty] = 0,
-            [!TextBox.TextProperty] = new Binding("Body"),
+            [!TextBox.TextProperty] = new Binding("EditorBody"),
             AcceptsReturn = true,
             AcceptsTab = true,
             TextWrapping = TextWrapping.Wrap,
@@ -578,7 +578,7 @@ public partial class MainWindow : Window
             BorderThickness = new Thickness(0),
             Background = Brushes.Transparent,
             Watermark = "Yazmaya başla… (Markdown: **kalın**, - liste, - [ ] görev)",
-            [!InputElement.IsEnabledProperty] = new Binding("HasSelection"),
+            [!InputElement.IsEnabledProperty] = new Binding("IsEditorEnabled"),
             Margin = new Thickness(0, 6, 0, 0),
             [ScrollViewer.VerticalScrollBarVisibilityProperty] = ScrollBarVisibility.Auto
         };
@@ -590,7 +590,7 @@ public partial class MainWindow : Window
             Name = "Preview",
             [Grid.ColumnProperty] = 2,
             Margin = new Thickness(0, 6, 0, 0),
-            [!Visual.IsVisibleProperty] = new Binding("IsPreview")
+            [!Visual.IsVisibleProperty] = new Binding("IsPreviewVisible")
         };
 
         // Docking order decides placement. The action toolbar docks top first and the notice docks
@@ -617,10 +617,10 @@ public partial class MainWindow : Window
                         Children =
                         {
                             FlatButton("Sabitle", "TogglePinCommand"),
-                            FlatButton("Arşivle", "ArchiveCommand"),
-                            FlatButton("Kopyala", "DuplicateCommand"),
+                            FlatButton("Arşivle", "ToggleArchiveCommand"),
+                            FlatButton("Kopyala", "DuplicateNoteCommand"),
                             FlatButton("Ek ekle", "AddAttachmentCommand"),
-                            FlatButton("Geçmiş", "OpenHistoryCommand"),
+                            FlatButton("Geçmiş", "ShowHistoryCommand"),
                             moveButton,
                             restoreButton,
                             deleteButton
@@ -632,10 +632,10 @@ public partial class MainWindow : Window
                     [DockPanel.DockProperty] = Dock.Top,
                     [!Border.BackgroundProperty] = new DynamicResourceExtension("AccentSoftBrush"),
                     Padding = new Thickness(14, 8, 14, 8),
-                    [!Visual.IsVisibleProperty] = new Binding("HasNotice"),
+                    [!Visual.IsVisibleProperty] = new Binding("HasWarning"),
                     Child = new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Binding("NoticeText"),
+                        [!TextBlock.TextProperty] = new Binding("WarningText"),
                         TextWrapping = TextWrapping.Wrap,
                         [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("WarningBrush")
                     }
@@ -646,12 +646,12 @@ public partial class MainWindow : Window
                     BorderThickness = new Thickness(0, 1, 0, 0),
                     [!Border.BorderBrushProperty] = new DynamicResourceExtension("BorderBrushSoft"),
                     Padding = new Thickness(14, 8, 14, 8),
-                    [!Visual.IsVisibleProperty] = new Binding("!!Attachments.Count"),
+                    [!Visual.IsVisibleProperty] = new Binding("!!CurrentAttachments.Count"),
                     Child = new ItemsControl
                     {
-                        [!ItemsControl.ItemsSourceProperty] = new Binding("Attachments"),
+                        [!ItemsControl.ItemsSourceProperty] = new Binding("CurrentAttachments"),
                         ItemsPanel = new FuncTemplate<Panel?>(BuildAttachmentsPanel),
-                        ItemTemplate = new FuncDataTemplate<Attachment>((_, _) => BuildAttachment())
+                        ItemTemplate = new FuncDataTemplate<Attachment>((_, _) => BuildAttachmentButton())
                     }
                 },
                 new Grid
@@ -701,7 +701,7 @@ public partial class MainWindow : Window
                                     Width = 1,
                                     [!Border.BackgroundProperty] = new DynamicResourceExtension("BorderBrushSoft"),
                                     Margin = new Thickness(10, 6, 10, 6),
-                                    [!Visual.IsVisibleProperty] = new Binding("IsPreview")
+                                    [!Visual.IsVisibleProperty] = new Binding("IsPreviewVisible")
                                 },
                                 Preview
                             }

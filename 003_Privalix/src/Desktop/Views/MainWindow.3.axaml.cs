@@ -23,16 +23,22 @@ namespace Privalix.Desktop.Views
             // Column 1 has width 0, so the Kind text gets no space unless the grid is given more
             // room.
             var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("1*,0") };
+            grid.ContextMenu = new ContextMenu
+            {
+                Items = { BuildMenuItem("Yeniden adlandır", "RenameNotebookCommand"), BuildMenuItem("Sil", "DeleteNotebookCommand") }
+            };
 
             grid.Children.Add(new TextBlock { [!TextBlock.TextProperty] = new Binding("Name") });
 
-            var kind = new TextBlock { [!TextBlock.TextProperty] = new Binding("Kind") };
+            var kind = new TextBlock { [!TextBlock.TextProperty] = new Binding("NoteCount") };
             Grid.SetColumn(kind, 1);
             kind.Classes.Add("muted");
             grid.Children.Add(kind);
 
             return grid;
         });
+
+        private static Control BuildNotebookNode() => NameKindRowTemplate.Build(null)!;
 
         private sealed class AttachmentImageResolver(MainWindow window) : IPathResolver
         {

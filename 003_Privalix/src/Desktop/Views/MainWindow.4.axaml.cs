@@ -4,19 +4,16 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Input;
 using Privalix.Client;
-using Privalix.Client.Editor;
 using Privalix.Client.ViewModels;
-using Privalix.Client.IDoc;
 using Markdown.Avalonia;
 using QRCoder;
-using Privalix.Core.Models;
 
 namespace Privalix.Desktop.Views;
 
 public partial class MainWindow : Window
 {
     // Sayfa satırı: [başlık (kalan alan)] [ikincil metin]
-    private static Grid BuildPanel()
+    private static Grid BuildTagItem()
     {
         // The second column is fixed at zero pixels, so the muted detail text is collapsed and the
         // title takes all the width.
@@ -31,17 +28,17 @@ public partial class MainWindow : Window
 
         // Arka plan sayfası context menü — yeniden adlandır + tüm notlardan kaldır
         var menu = new ContextMenu();
-        menu.Items.Add(BuildMenuItem("Yeniden adlandır", "RenamePageCommand"));
-        menu.Items.Add(BuildMenuItem("Tüm notlardan kaldır", "RemovePageFromAllNotesCommand"));
+        menu.Items.Add(BuildMenuItem("Yeniden adlandır", "RenameTagCommand"));
+        menu.Items.Add(BuildMenuItem("Tüm notlardan kaldır", "DeleteTagCommand"));
         grid.ContextMenu = menu;
 
         var title = new TextBlock();
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Display"));
         grid.Children.Add(title);
 
         var detail = new TextBlock();
         Grid.SetColumn(detail, 1);
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        detail.Bind(TextBlock.TextProperty, new Binding("NoteCount"));
         detail.Classes.Add("muted");
         grid.Children.Add(detail);
 

@@ -3,9 +3,9 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
-using Avalonia.Platform.Storage;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Media;
 using Privalix.Client.ViewModels;
-using Privalix.Core.VaultFs;
 using Markdown.Avalonia;
 
 namespace Privalix.Desktop.Views;
@@ -24,27 +24,71 @@ public partial class MainWindow : Window
     private static readonly FuncDataTemplate<object> CrumbItemTemplate =
         new((_, _) => BuildCrumb());
 
-    public MainWindow()
+    /// <summary>Attachment buttons wrap onto further lines when the strip is full.</summary>
+    private static Panel BuildAttachmentsPanel() => new WrapPanel();
+
+    /// <summary>Scope row: [glyph] [title (rest)] [count].</summary>
+    private static Control BuildScopeItem()
     {
-        InitializeComponent();
-        // The view model may be assigned after construction, so the picker is attached whenever
-        // the DataContext changes rather than once here.
-        DataContextChanged += (_, _) =>
-        {
-            if (DataContext is MainViewModel vm) vm.VaultPicker = PickFolderAsync;
-        };
+        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("24,*,Auto") };
+        grid.Children.Add(new TextBlock { [!TextBlock.TextProperty] = new Binding("Glyph") });
+        grid.Children.Add(new TextBlock { [Grid.ColumnProperty] = 1, [!TextBlock.TextProperty] = new Binding("Title") });
+        var count = new TextBlock { [Grid.ColumnProperty] = 2, [!TextBlock.TextProperty] = new Binding("Count") };
+        count.Classes.Add("muted");
+        grid.Children.Add(count);
+        return grid;
     }
 
-    private async Task<string?> PickFolderAsync()
+    /// <summary>Note card: pin and title with the time, the preview, then tags and the attachment count.</summary>
+    private static Control BuildNoteCard()
     {
-        var folders = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
+        var pin = new TextBlock { Text = "📌 ", [!Visual.IsVisibleProperty] = new Binding("IsPinned") };
+        var title = new TextBlock
         {
-            Title = "Privalix kasası klasörünü seç", AllowMultiple = false
-        });
-        // A cancelled picker yields an empty list, so null is returned.
-        var folder = folders.FirstOrDefault();
-        // Path is a URI; LocalPath turns it into a file-system path.
-        return folder?.Path.LocalPath;
+            [Grid.ColumnProperty] = 1,
+            [!TextBlock.TextProperty] = new Binding("Title"),
+            FontWeight = FontWeight.SemiBold,
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+        var time = new TextBlock { [Grid.ColumnProperty] = 2, [!TextBlock.TextProperty] = new Binding("TimeLine"), Margin = new Thickness(8, 0, 0, 0) };
+        time.Classes.Add("muted");
+
+        var preview = new TextBlock
+        {
+            [!TextBlock.TextProperty] = new Binding("Preview"),
+            TextWrapping = TextWrapping.Wrap,
+            TextTrimming = TextTrimming.CharacterEllipsis,
+            MaxLines = 2
+        };
+        preview.Classes.Add("muted");
+
+        var tags = new TextBlock
+        {
+            [!TextBlock.TextProperty] = new Binding("TagLine"),
+            [!Visual.IsVisibleProperty] = new Binding("HasTags"),
+            [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("AccentBrush"),
+            FontSize = 12,
+            Margin = new Thickness(0, 0, 8, 0)
+        };
+        var attachments = new TextBlock
+        {
+            [!TextBlock.TextProperty] = new Binding("AttachmentBadge") { StringFormat = "📎 {0}" },
+            [!Visual.IsVisibleProperty] = new Binding("HasAttachments"),
+            FontSize = 12
+        };
+        attachments.Classes.Add("muted");
+
+        return new StackPanel
+        {
+            Margin = new Thickness(4, 6, 4, 6),
+            Spacing = 3,
+            Children =
+            {
+                new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), Children = { pin, title, time } },
+                preview,
+                new StackPanel { Orientation = Orientation.Horizontal, Children = { tags, attachments } }
+            }
+        };
     }
 
     /// <summary>
@@ -54,17 +98,8 @@ public partial class MainWindow : Window
     private static Binding WindowCommand(string command) =>
         new($"DataContext.{command}")
         {
-            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window), Tree = TreeType.Logical }
         };
-
-    private static MenuItem BuildMenuItem(string header, string command)
-    {
-        var item = new MenuItem { Header = header };
-        item.Bind(MenuItem.CommandProperty, WindowCommand(command));
-        // An empty-path binding passes the row's own item as the command parameter.
-        item.Bind(MenuItem.CommandParameterProperty, new Binding());
-        return item;
-    }
 
     private static Control BuildAttachmentButton()
     {
@@ -80,12 +115,12 @@ public partial class MainWindow : Window
 
         var menu = new ContextMenu();
         menu.Items.Add(BuildMenuItem("Farklı kaydet…", nameof(MainViewModel.SaveAttachmentAsCommand)));
-        menu.Items.Add(BuildMenuItem("Nota bağlantı ekle", nameof(MainViewModel.LinkAttachmentToNoteCommand)));
-        menu.Items.Add(BuildMenuItem("Sil", nameof(MainViewModel.DeleteAttachmentCommand)));
+        menu.Items.Add(BuildMenuItem("Nota bağlantı ekle", nameof(MainViewModel.InsertAttachmentLinkCommand)));
+        menu.Items.Add(BuildMenuItem("Sil", nameof(MainViewModel.RemoveAttachmentCommand)));
         button.ContextMenu = menu;
 
         var text = new TextBlock();
-        text.Bind(TextBlock.TextProperty, new Binding("Name") { StringFormat = "📎 {0}" });
+        text.Bind(TextBlock.TextProperty, new Binding("FileName") { StringFormat = "📎 {0}" });
         button.Content = text;
         return button;
     }
@@ -97,7 +132,7 @@ public partial class MainWindow : Window
         var button = new Button();
         button.Classes.Add("crumb");
         button.Bind(ContentControl.ContentProperty, new Binding("Name"));
-        button.Bind(Button.CommandProperty, WindowCommand(nameof(MainViewModel.OpenNotebookCommand)));
+        button.Bind(Button.CommandProperty, WindowCommand(nameof(MainViewModel.GoToNotebookCommand)));
         button.Bind(Button.CommandParameterProperty, new Binding());
         ToolTip.SetTip(button, "Bu defteri aç");
         panel.Children.Add(button);

@@ -149,7 +149,7 @@ public partial class MainWindow : Window
 
     private async void OnDrop(object? sender, DragEventArgs e)
     {
-        var paths = e.Data.GetFiles()?
+        var paths = e.DataTransfer.TryGetFiles()?
             .Select(f => f.TryGetLocalPath())
             .OfType<string>()
             .ToList();

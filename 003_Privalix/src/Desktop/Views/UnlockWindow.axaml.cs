@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
@@ -172,7 +173,7 @@ public partial class UnlockWindow : Window
     {
         switch (result.Status)
         {
-            case VaultOpenStatus.Success:
+            case VaultOpenStatus.Opened:
                 // Only a success clears the failure counter. The recovery-code path shares this
                 // handler, so unlocking with a recovery code also resets the lockout.
                 _settings.ResetFailedAttempts();
@@ -182,7 +183,7 @@ public partial class UnlockWindow : Window
                 Unlocked?.Invoke(result.Vault!);
                 break;
 
-            case VaultOpenStatus.WrongSecret:
+            case VaultOpenStatus.WrongPin:
                 // The failure is recorded before RefreshLockoutState runs, so the new count and
                 // time decide whether the lockout starts on this attempt.
                 _settings.RecordFailedAttempt();
@@ -193,7 +194,7 @@ public partial class UnlockWindow : Window
 
             // A missing vault is not counted as a failed attempt. Only a wrong secret feeds the
             // lockout.
-            case VaultOpenStatus.VaultNotFound:
+            case VaultOpenStatus.NoVault:
                 ShowError(errorTarget,
                     "Bu klasörde defter bulunamadı. Klasörü taşıdıysan \"Başka defter aç\" ile yeni yerini seç.");
                 break;
@@ -252,7 +253,7 @@ public partial class UnlockWindow : Window
         // The "start here" path always uses a fixed folder under the per-user local application
         // data directory.
         AdoptFolder(Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
             "Privalix", "Kasa"));
     }
 
@@ -426,7 +427,7 @@ public partial class UnlockWindow : Window
             // An out variable cannot leave the lambda directly, so the recovery code is returned
             // as part of a tuple.
             var (result, recoveryCode) = await Task.Run(() =>
-                (PrivalixVault.Create(paths, pin, out var code, masterKey: masterKey), code));
+                (PrivalixVault.Create(paths, pin, out var code, existingMasterKey: masterKey), code));
 
             if (!result.Success)
             {

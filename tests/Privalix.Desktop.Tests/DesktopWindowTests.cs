@@ -1,0 +1,133 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Privalix.Client;
+using Privalix.Core.Crypto;
+using Privalix.Core.Data;
+using Privalix.Core.Security;
+using Privalix.Core.Vault;
+using Privalix.Desktop;
+using Privalix.Desktop.Views;
+
+namespace Privalix.Desktop.Tests;
+
+public static class TestApp
+{
+    public static AppBuilder BuildAvaloniaApp()
+        => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+}
+
+/// <summary>The unlock window's create and unlock, and the editor's formatting, through the real windows.</summary>
+public class DesktopWindowTests
+{
+    private static readonly string Home = Directory.CreateTempSubdirectory("privalix-desktop-").FullName;
+    private static readonly HeadlessUnitTestSession Session = Start();
+
+    private static HeadlessUnitTestSession Start()
+    {
+        // "Bu bilgisayarda başla" and the settings file both go under this test's own folder.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Home);
+        AppSettings.SettingsFolder = Path.Combine(Home, "Privalix");
+        return HeadlessUnitTestSession.StartNew(typeof(TestApp));
+    }
+
+    private static T Find<T>(Window window, string name) where T : Control => window.FindControl<T>(name)!;
+
+    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    private static Button ButtonWith(Window window, string content)
+        => window.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == content);
+
+    private static async Task WaitFor(Func<bool> condition)
+    {
+        for (var waited = 0; !condition(); waited += 50)
+        {
+            Assert.True(waited < 60_000, "timed out");
+            await Task.Delay(50);
+        }
+    }
+
+    [Fact]
+    public Task UnlockWindowCreatesAVaultThenOpensItWithThePinAndCountsAWrongOne() => Session.Dispatch(async () =>
+    {
+        var settings = new AppSettings();
+        var wizard = new UnlockWindow(settings);
+        PrivalixVault? created = null;
+        wizard.Unlocked += v => created = v;
+        wizard.Show();
+        Click(ButtonWith(wizard, "Bu bilgisayarda başla"));
+
+        Find<TextBox>(wizard, "NewPinBox").Text = "12345";
+        Find<TextBox>(wizard, "ConfirmPinBox").Text = "12345";
+        Assert.False(Find<Button>(wizard, "CreateButton").IsEnabled);
+        Find<TextBox>(wizard, "NewPinBox").Text = "482915";
+        Find<TextBox>(wizard, "ConfirmPinBox").Text = "482916";
+        Assert.False(Find<Button>(wizard, "CreateButton").IsEnabled);
+        Find<TextBox>(wizard, "ConfirmPinBox").Text = "482915";
+        Click(Find<Button>(wizard, "CreateButton"));
+
+        await WaitFor(() => Find<Control>(wizard, "ShowCodePanel").IsVisible);
+        Assert.True(RecoveryCode.LooksValid(Find<TextBlock>(wizard, "RecoveryCodeText").Text!));
+        Find<CheckBox>(wizard, "CodeSavedCheck").IsChecked = true;
+        Click(Find<Button>(wizard, "ContinueButton"));
+        Assert.NotNull(created);
+        created!.Dispose();
+        wizard.Close();
+
+        var unlock = new UnlockWindow(settings);
+        PrivalixVault? opened = null;
+        unlock.Unlocked += v => opened = v;
+        unlock.Show();
+        Find<TextBox>(unlock, "PinBox").Text = "000000";
+        Click(Find<Button>(unlock, "UnlockButton"));
+        await WaitFor(() => settings.FailedAttempts == 1);
+        Assert.True(Find<TextBlock>(unlock, "PinError").IsVisible);
+
+        Find<TextBox>(unlock, "PinBox").Text = "482915";
+        Click(Find<Button>(unlock, "UnlockButton"));
+        await WaitFor(() => opened is not null);
+        Assert.Equal(0, settings.FailedAttempts);
+        opened!.Dispose();
+        unlock.Close();
+    }, CancellationToken.None);
+
+    [Fact]
+    public Task EditorFormatsTheSelectionAndContinuesAndEndsLists() => Session.Dispatch(() =>
+    {
+        var folder = Path.Combine(Home, "editor");
+        using var vault = PrivalixVault.Create(new PrivalixPaths(folder), "482915", out _, Argon2Params.Fast).Vault!;
+        var window = new MainWindow(vault, new AppSettings());
+        window.Show();
+        window.Model.NewNoteCommand.Execute(null);
+        var body = Find<TextBox>(window, "BodyBox");
+
+        window.Model.EditorBody = "alpha beta";
+        body.SelectionStart = 6;
+        body.SelectionEnd = 10;
+        window.ApplyFormat("bold");
+        Assert.Equal("alpha **beta**", window.Model.EditorBody);
+
+        window.Model.EditorBody = "one\ntwo";
+        body.SelectionStart = 0;
+        body.SelectionEnd = 7;
+        window.ApplyFormat("bullet");
+        Assert.Equal("- one\n- two", window.Model.EditorBody);
+        body.SelectionStart = 0;
+        body.SelectionEnd = 11;
+        window.ApplyFormat("bullet");
+        Assert.Equal("one\ntwo", window.Model.EditorBody);
+
+        window.Model.EditorBody = "3. item";
+        body.CaretIndex = 7;
+        Assert.True(window.ContinueList());
+        Assert.Equal("3. item\n4. ", window.Model.EditorBody);
+        Assert.True(window.ContinueList());
+        Assert.Equal("3. item\n", window.Model.EditorBody);
+        body.CaretIndex = 8;
+        Assert.False(window.ContinueList());
+        window.PrepareForLock();
+        window.Close();
+    }, CancellationToken.None);
+}
