@@ -23,6 +23,8 @@ public sealed class BackupService
     private const string KeyEntry = "defter.keys";
     private const string ManifestEntry = "manifest.json";
     private const string AttachmentPrefix = "attachments/";
+    /// <summary>Marker in the backup folder whose write time is that of the last manual backup.</summary>
+    private const string ManualBackupMarker = "son-elle-yedek";
 
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
@@ -35,7 +37,7 @@ public sealed class BackupService
         _database = database;
     }
 
-    public ExportSummary Create(string destinationPath, bool includeAttachments = true, bool includeKeyFile = true)
+    public ExportSummary Create(string destinationPath, bool includeAttachments = true, bool includeKeyFile = true, bool markVaultBackedUp = false)
     {
         var directory = Path.GetDirectoryName(destinationPath);
         if (!string.IsNullOrEmpty(directory))
@@ -105,6 +107,13 @@ public sealed class BackupService
                 using var stream = entry.Open();
                 using var writer = new StreamWriter(stream, new System.Text.UTF8Encoding(false));
                 writer.Write(JsonSerializer.Serialize(manifest, JsonOptions));
+            }
+
+            // A manual backup counts as the last backup ("Son yedek") and for the automatic-backup interval.
+            if (markVaultBackedUp)
+            {
+                Directory.CreateDirectory(paths.BackupsFolder);
+                File.WriteAllText(Path.Combine(paths.BackupsFolder, ManualBackupMarker), "");
             }
 
             return new ExportSummary(destinationPath, noteCount, new FileInfo(destinationPath).Length);
@@ -247,8 +256,9 @@ public sealed class BackupService
         }
 
         // This returns null when the folder holds no matching files, and the result comes from the
-        // file's write time, not the manifest time.
-        FileInfo? newest = EnumerateRotatingBackups(folder).Select(f => new FileInfo(f))
+        // file's write time, not the manifest time; the manual-backup marker counts as well.
+        FileInfo? newest = EnumerateRotatingBackups(folder).Append(Path.Combine(folder, ManualBackupMarker))
+            .Where(File.Exists).Select(f => new FileInfo(f))
             .OrderByDescending(f => f.LastWriteTimeUtc).FirstOrDefault();
         return newest is null ? null : new DateTimeOffset(newest.LastWriteTimeUtc, TimeSpan.Zero);
     }

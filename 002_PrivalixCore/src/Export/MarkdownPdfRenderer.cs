@@ -1,5 +1,6 @@
 using System.Text;
 using Privalix.Core.Markdown;
+using Markdig.Extensions.Footnotes;
 using Markdig.Extensions.TaskLists;
 using Markdig.Syntax;
 using Markdig.Syntax.Inlines;
@@ -352,6 +353,12 @@ internal sealed class MarkdownPdfRenderer
                     text.Line(string.Empty);
                 else
                     text.Span(" ");
+                break;
+
+            case FootnoteLink footnote:
+                // Dipnot referansı numarasıyla basılır; dipnottaki geri bağlantı atlanır.
+                if (!footnote.IsBackLink)
+                    Apply(text.Span($"[{footnote.Footnote.Order}]"), style);
                 break;
 
             case TaskList:

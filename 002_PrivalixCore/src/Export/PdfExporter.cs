@@ -55,7 +55,7 @@ public sealed class PdfExporter
         {
             container.Page(page =>
             {
-                page.Size(options.Paper == PdfPaper.Letter ? PageSizes.Letter : PageSizes.A4);
+                page.Size(options.Paper switch { PdfPaper.A5 => PageSizes.A5, PdfPaper.Letter => PageSizes.Letter, _ => PageSizes.A4 });
                 page.Margin(1.9f, Unit.Centimetre);
                 page.DefaultTextStyle(style => style
                     .FontSize(options.BaseFontSize)
