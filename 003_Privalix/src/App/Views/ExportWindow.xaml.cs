@@ -70,8 +70,9 @@ public partial class ExportWindow : Window
 
         if (ScopeEverything.IsChecked == true)
         {
-            // "Everything" means active notes followed by trashed ones, in that order.
+            // "Everything" means active notes, then archived ones, then trashed ones, in that order.
             var everything = _vault.Notes.AllNoteIds(NoteScope.Active)
+                .Concat(_vault.Notes.AllNoteIds(NoteScope.Archived))
                 .Concat(_vault.Notes.AllNoteIds(NoteScope.Trash))
                 .ToArray();
             return everything;

@@ -57,9 +57,9 @@ public partial class ExportWindow : Window
         {
             var all = new List<string>();
             all.AddRange(_vault.Notes.AllNoteIds(NoteScope.Active));
-            all.AddRange(_vault.Notes.AllNoteIds(NoteScope.Trash));
-            // "Everything" adds the trash scope to the active one, so the list holds active ids
-            // first, then trash ids.
+            all.AddRange(_vault.Notes.AllNoteIds(NoteScope.Archived));
+            // "Everything" adds the archive to the active notes, so the list holds active ids
+            // first, then archived ids.
             return all;
         }
         // ScopeActive is checked by default in the markup and is also the fallback when no other
