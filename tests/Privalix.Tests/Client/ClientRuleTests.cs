@@ -104,4 +104,26 @@ public class ClientRuleTests
         Assert.Equal(NoteSort.PinnedThenUpdated, kit.Model.SortMode);
         Assert.Equal(TimeSpan.FromSeconds(5), kit.Shell.RefreshTimer.Interval);
     }
+
+    [Fact]
+    public async Task A_sync_pass_runs_only_while_sync_is_on_and_a_failed_one_keeps_the_last_time()
+    {
+        using var kit = new ClientKit();
+        var sync = new SyncScheduler(kit.Vault, kit.Settings);
+        var statuses = new List<string>();
+        sync.StatusChanged += statuses.Add;
+
+        await sync.RunAsync("kapalı");
+        Assert.Empty(statuses);
+
+        kit.Settings.SyncEnabled = true;
+        kit.Settings.SyncServerUrl = "http://127.0.0.1:1";
+        await sync.RunAsync("ulaşılamaz");
+        Assert.Equal("Eşzamanlama sunucusuna ulaşılamadı.", statuses.Single());
+        Assert.Null(kit.Settings.LastSyncUtc);
+
+        sync.Dispose();
+        await sync.RunAsync("kapandı");
+        Assert.Single(statuses);
+    }
 }
