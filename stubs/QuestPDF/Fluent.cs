@@ -235,13 +235,13 @@ public static class ContainerExtensions
         Put(container, new RowElement(row.Cells));
     }
 
-    /// <summary>Cells fill the rows left to right; the table is laid out as a column of rows.</summary>
+    /// <summary>Cells fill the rows left to right; the table is laid out as a column of rows that split between rows.</summary>
     public static void Table(this IContainer container, Action<TableDescriptor> handler)
     {
         var table = new TableDescriptor();
         handler(table);
         var rows = table.Cells.Chunk(Math.Max(1, table.Columns.Count))
-            .Select(cells => (Element)new RowElement(cells.Select((cell, i) => new RowCell(0, table.Columns[i], cell)).ToList()))
+            .Select(cells => (Element)new RowElement(cells.Select((cell, i) => new RowCell(0, table.Columns[i], cell)).ToList(), whole: true))
             .ToList();
         Put(container, new ColumnElement(rows));
     }

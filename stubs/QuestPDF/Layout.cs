@@ -210,8 +210,9 @@ internal sealed class ColumnElement(List<Element> items) : Element
 /// <summary>A row cell: a constant width, or a share of the width the constant cells leave.</summary>
 internal sealed record RowCell(float Constant, float Relative, Element Content);
 
-/// <summary>Cells side by side, each as tall as the row; a cell that goes on splits the row onto the next page.</summary>
-internal sealed class RowElement(List<RowCell> cells) : Element
+/// <summary>Cells side by side, each as tall as the row; a cell that goes on splits the row onto the next page,
+/// except a table row (<paramref name="whole"/>), which moves to the next page unless it starts one.</summary>
+internal sealed class RowElement(List<RowCell> cells, bool whole = false) : Element
 {
     public override Slice? Place(float width, float height, Layout layout, bool top)
     {
@@ -231,9 +232,14 @@ internal sealed class RowElement(List<RowCell> cells) : Element
             parts[i] = part;
         }
 
+        if (whole && !top && parts.Any(p => p.Rest is not null))
+        {
+            return null;
+        }
+
         // Finished cells stay empty on the next page, except decoration-only ones (a quote's bar), which repeat.
         Element? rest = parts.Any(p => p.Rest is not null)
-            ? new RowElement(cells.Select((c, i) => c with { Content = parts[i].Rest ?? (parts[i].Height == 0 ? c.Content : new Slot()) }).ToList())
+            ? new RowElement(cells.Select((c, i) => c with { Content = parts[i].Rest ?? (parts[i].Height == 0 ? c.Content : new Slot()) }).ToList(), whole)
             : null;
 
         return new Slice(parts.Length == 0 ? 0 : parts.Max(p => p.Height), width, (c, x, y, _, h) =>

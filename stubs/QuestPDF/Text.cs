@@ -187,7 +187,15 @@ internal sealed partial class TextElement(TextDescriptor text, List<TextLine>? l
 
             if ((run.Span.Url ?? run.Span.Section) is { } target)
             {
-                canvas.Links.Add((new XRect(left, y, run.Width, line.Height), target, run.Span.Url is null));
+                // Runs of one link on one line share one link area.
+                var area = new XRect(left, y, run.Width, line.Height);
+                if (canvas.Links.Count > 0 && canvas.Links[^1] is var last && last.Target == target && last.Area.Y == y && Math.Abs(last.Area.Right - left) < 0.5)
+                {
+                    canvas.Links.RemoveAt(canvas.Links.Count - 1);
+                    area.Union(last.Area);
+                }
+
+                canvas.Links.Add((area, target, run.Span.Url is null));
             }
         }
     }
