@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Specialized;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -104,6 +105,8 @@ public partial class MainWindow : Window
             Classes = { "icon" },
             Content = content,
             Tag = tag,
+            // Not focusable: taking focus from the body would clear the selection the button formats.
+            Focusable = false,
             [ToolTip.TipProperty] = tip
         };
         // All format buttons share one Click handler, which tells them apart only by Tag. The tag
@@ -467,6 +470,11 @@ public partial class MainWindow : Window
         // DataContext. Binding it with moveButton as the anchor makes "NotebookOptions" resolve
         // against the button's DataContext, which is the window's view model.
         moveFlyout.Bind(MenuFlyout.ItemsSourceProperty, new Binding("DataContext.NotebookOptions") { Source = moveButton });
+        // Moving rebuilds NotebookOptions, which detaches the clicked item before it can close its
+        // menu; the flyout closes itself when its list changes while open.
+        NotifyCollectionChangedEventHandler closeOnChange = (_, _) => moveFlyout.Hide();
+        moveFlyout.Opened += (_, _) => ((INotifyCollectionChanged)moveFlyout.ItemsSource!).CollectionChanged += closeOnChange;
+        moveFlyout.Closed += (_, _) => ((INotifyCollectionChanged)moveFlyout.ItemsSource!).CollectionChanged -= closeOnChange;
 
         var restoreButton = FlatButton("Geri yükle", "RestoreNoteCommand");
         // Restore is shown only while the trash view is active. Delete stays visible in every
