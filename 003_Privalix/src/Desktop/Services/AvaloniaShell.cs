@@ -104,11 +104,7 @@ public sealed class AvaloniaShell : IDesktopShell
     }
 
     public Task ShowExportAsync(PrivalixVault vault, IReadOnlyList<string> selectedIds, IReadOnlyList<string> visibleIds)
-#if EXPORT_WINDOW_OUT // TEMPORARY: see Privalix.Desktop.csproj
-        => Task.CompletedTask;
-#else
         => new ExportWindow(vault, selectedIds, visibleIds).ShowDialog(_owner);
-#endif
 
     public Task ShowSettingsAsync(PrivalixVault vault, AppSettings settings)
         => new SettingsWindow(vault, settings).ShowDialog(_owner);
