@@ -1,8 +1,11 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Input.Raw;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Platform.Storage;
 using Privalix.Client;
 using Privalix.Core.Crypto;
 using Privalix.Core.Data;
@@ -127,6 +130,36 @@ public class DesktopWindowTests
         Assert.Equal("3. item\n", window.Model.EditorBody);
         body.CaretIndex = 8;
         Assert.False(window.ContinueList());
+        window.PrepareForLock();
+        window.Close();
+    }, CancellationToken.None);
+
+    [Fact]
+    public Task DroppingFilesAttachesThemAndAsksToImportMarkdown() => Session.Dispatch(async () =>
+    {
+        var folder = Path.Combine(Home, "drop");
+        Argon2Params.WrapFloor = Argon2Params.Fast;
+        using var vault = PrivalixVault.Create(new PrivalixPaths(folder), "482915", out _, Argon2Params.Fast).Vault!;
+        var window = new MainWindow(vault, new AppSettings());
+        window.Show();
+        window.Model.NewNoteCommand.Execute(null);
+        var open = window.Model.SelectedNote!.Id;
+        var files = Directory.CreateDirectory(Path.Combine(Home, "dropped")).FullName;
+        File.WriteAllText(Path.Combine(files, "ek.txt"), "ek");
+        File.WriteAllText(Path.Combine(files, "yeni.md"), "# Bırakılan not\n\ngövde");
+        var data = new DataTransfer();
+        foreach (var name in new[] { "ek.txt", "yeni.md" })
+            data.Add(DataTransferItem.CreateFile((await window.StorageProvider.TryGetFileFromPathAsync(Path.Combine(files, name)))!));
+
+        var point = new Point(window.Bounds.Width / 2, window.Bounds.Height - 5);
+        window.DragDrop(point, RawDragEventType.DragEnter, data, DragDropEffects.Copy, RawInputModifiers.None);
+        window.DragDrop(point, RawDragEventType.Drop, data, DragDropEffects.Copy, RawInputModifiers.None);
+        await WaitFor(() => window.OwnedWindows.Count == 1);
+        Click(ButtonWith(window.OwnedWindows[0], "Evet"));
+
+        await WaitFor(() => window.Model.SelectedNote?.Title == "Bırakılan not");
+        Assert.Equal(["ek.txt"], vault.Attachments.GetForNote(open).Select(a => a.FileName));
+        Assert.Empty(vault.Attachments.GetForNote(window.Model.SelectedNote!.Id));
         window.PrepareForLock();
         window.Close();
     }, CancellationToken.None);
