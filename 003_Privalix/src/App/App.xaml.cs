@@ -210,8 +210,8 @@ namespace Privalix.App
             _sync = null;
             if (_main is not null)
             {
-                // Detach Closed before closing; otherwise OnMainClosed would fire, dispose the
-                // vault and shut the whole app down instead of returning to the unlock screen.
+                // Detach Closed before closing; otherwise OnMainClosed would fire and shut the
+                // whole app down instead of returning to the unlock screen.
                 _main.LockRequested -= OnLockRequested;
                 _main.Closed -= OnMainClosed;
                 _main.PrepareForLock();
