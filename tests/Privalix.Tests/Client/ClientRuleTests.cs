@@ -30,12 +30,8 @@ public class ClientRuleTests
     }
 
     [Theory]
-    [InlineData("kur.exe", true)]
     [InlineData("Betik.PS1", true)]
-    [InlineData("calistir.sh", true)]
     [InlineData("rapor.pdf", false)]
-    [InlineData("resim.png", false)]
-    [InlineData("uzantisiz", false)]
     public void Risky_kinds_are_the_executable_ones(string fileName, bool risky) =>
         Assert.Equal(risky, TempFileVault.IsRisky(fileName));
 

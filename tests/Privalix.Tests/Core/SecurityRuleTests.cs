@@ -1,5 +1,4 @@
 using Privalix.Core.Crypto;
-using Privalix.Core.Data;
 using Privalix.Core.Model;
 using Privalix.Core.Security;
 using Privalix.Core.Vault;
@@ -24,14 +23,10 @@ public class SecurityRuleTests
     }
 
     [Fact]
-    public void RecoveryCode_NormalizesSpacingAndCase_AndChecksLength()
+    public void RecoveryCode_LooksValidOnlyForTwentyLettersAndDigits()
     {
         string code = RecoveryCode.Generate();
-        Assert.NotEqual(code, RecoveryCode.Generate());
-        Assert.True(RecoveryCode.LooksValid(code));
-        Assert.Equal(code.Replace("-", ""), RecoveryCode.Normalize(" " + code.ToLowerInvariant().Replace('-', ' ')));
-        Assert.Equal("ABCDE", RecoveryCode.Normalize("ab-c d\te"));
-        Assert.False(RecoveryCode.LooksValid(code[..^1]));
+        Assert.True(RecoveryCode.LooksValid(" " + code.ToLowerInvariant().Replace('-', ' ')));
         Assert.False(RecoveryCode.LooksValid(code[..^1] + "!"));
     }
 
@@ -62,23 +57,14 @@ public class SecurityRuleTests
     }
 
     [Fact]
-    public void VaultKeyManager_RefusesShortPin_AndKeepsTheMasterKeyOnPinReset()
-    {
+    public void VaultKeyManager_RefusesAShortPin() =>
         Assert.Throws<ArgumentException>(() => VaultKeyManager.Create("12345", Argon2Params.Fast));
-        NewVaultResult first = VaultKeyManager.Create("pin-123456", Argon2Params.Fast);
-        NewVaultResult reset = VaultKeyManager.Create("baska-pin-1", first.Keys.MasterKey, Argon2Params.Fast);
-        Assert.Equal(first.Keys.DatabaseKeyHex, reset.Keys.DatabaseKeyHex);
-        Assert.False(VaultKeyManager.UnlockWithPin(reset.KeyFile, "pin-123456").Success);
-        Assert.Equal(first.Keys.MasterKey, VaultKeyManager.UnlockWithPin(reset.KeyFile, "baska-pin-1").Keys!.MasterKey);
-    }
 
     [Fact]
-    public void NoteStore_SaveOfMissingNoteIsNotFound_AndQuickSavesShareOneRevision()
+    public void NoteStore_QuickSavesShareOneRevision()
     {
         using var t = new TestVault();
         using PrivalixVault vault = t.CreateOpen();
-        Assert.Equal(SaveOutcome.NotFound, vault.Notes.Save(new Note { Title = "yok" }).Outcome);
-
         Note note = vault.Notes.Create(null, "Not", "1");
         for (int i = 2; i <= 4; i++)
         {

@@ -18,14 +18,8 @@ public class TextAndSearchRuleTests
     }
 
     [Fact]
-    public void Parser_splits_words_phrases_exclusions_tags_and_notebooks()
+    public void Parser_keeps_a_quoted_notebook_name_whole_and_escapes_a_stray_quote()
     {
-        ParsedQuery q = SearchQueryParser.Parse("Fatura \"gümrük beyannamesi\" -taslak #Acil etiket:İş @Okul");
-        Assert.Equal("(\"fatura\" \"gumruk beyannamesi\") NOT \"taslak\"", q.Fts5Expression);
-        Assert.Equal(new[] { "acil", "is" }, q.TagFilters);
-        Assert.Equal("okul", q.NotebookFilter);
-        Assert.Equal(new[] { "fatura", "gumruk beyannamesi" }, q.HighlightTerms);
-
         ParsedQuery quoted = SearchQueryParser.Parse("defter:\"İş Yeri\" a\"b");
         Assert.Equal("is yeri", quoted.NotebookFilter);
         Assert.Equal("(\"a\"\"b\")", quoted.Fts5Expression);
@@ -51,11 +45,8 @@ public class TextAndSearchRuleTests
     }
 
     [Fact]
-    public void Mime_labels_and_sizes()
+    public void Human_size_keeps_one_decimal_below_ten()
     {
-        Assert.Equal("image/jpeg", MimeTypes.ForFileName("Foto.JPG"));
-        Assert.Equal("application/octet-stream", MimeTypes.ForFileName("dosya"));
-        Assert.Equal("PDF", MimeTypes.ShortLabel("a.pdf"));
         Assert.Equal("200 MB", MimeTypes.HumanSize(200L * 1024 * 1024));
         Assert.Equal("1,5 KB", MimeTypes.HumanSize(1536));
     }

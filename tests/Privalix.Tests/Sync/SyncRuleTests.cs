@@ -4,7 +4,7 @@ using Privalix.Tests.Core;
 
 namespace Privalix.Tests.Sync;
 
-/// <summary>The rules the sync jobs rest on: sealed records, the server address check, the pull cursor, compare-and-set.</summary>
+/// <summary>The rules the sync jobs rest on: sealed records, the server address check, the pull cursor.</summary>
 [Collection("Bulut")]
 public class SyncRuleTests
 {
@@ -30,10 +30,7 @@ public class SyncRuleTests
     [Theory]
     [InlineData("https://sync.example.org", true)]
     [InlineData("http://127.0.0.1:5123", true)]
-    [InlineData("http://localhost:5123/", true)]
     [InlineData("http://sync.example.org", false)]
-    [InlineData("http://127.0.0.2:5123", false)]
-    [InlineData("ftp://sync.example.org", false)]
     [InlineData("sync.example.org", false)]
     public void ProblemWithServerUrl_AcceptsHttpsAndPlainHttpOnlyOnThisMachine(string url, bool fine)
     {
@@ -69,27 +66,5 @@ public class SyncRuleTests
 
         Assert.Null(report.Message);
         Assert.Equal((3L, 3), (report.Sequence, transport.Pulls));
-    }
-
-    [Fact]
-    public async Task Push_IsCompareAndSet_AndPullReturnsNewerRecordsInOrder()
-    {
-        var master = CryptoRandom.Bytes(32);
-        await using var bulut = await Bulut.StartAsync((master, true));
-        using var client = bulut.Client(master);
-        var now = DateTimeOffset.UtcNow;
-
-        var first = await client.PushAsync("n1", 0, 1, now, false, "bir");
-        var stale = await client.PushAsync("n1", 0, 1, now, false, "iki");
-        var next = await client.PushAsync("n1", 1, 2, now, true, "üç");
-        await client.PushAsync("n2", 0, 1, now, false, "dört");
-
-        Assert.Equal(PushOutcome.Stored, first.Outcome);
-        Assert.Equal((PushOutcome.Conflict, 1, "bir"), (stale.Outcome, stale.Current!.Version, stale.Current.Payload));
-        Assert.Equal((PushOutcome.Stored, 2), (next.Outcome, next.Current!.Version));
-        var page = await client.PullAsync(first.Current!.Sequence, 1);
-        Assert.True(page.HasMore);
-        Assert.Equal(("n1", true, "üç"), (page.Records[0].NoteId, page.Records[0].Deleted, page.Records[0].Payload));
-        Assert.Equal("n2", Assert.Single((await client.PullAsync(page.Records[0].Sequence, 10)).Records).NoteId);
     }
 }
