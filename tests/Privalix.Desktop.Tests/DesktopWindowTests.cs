@@ -36,6 +36,13 @@ public class DesktopWindowTests
         return HeadlessUnitTestSession.StartNew(typeof(TestApp));
     }
 
+    /// <summary>
+    /// Waits for the whole async body: an async lambda given to Dispatch itself binds to its
+    /// Func&lt;TResult&gt; form, which returns at the first await and leaves the rest unchecked.
+    /// </summary>
+    private static Task Run(Func<Task> body)
+        => Session.Dispatch(async () => { await body(); return true; }, CancellationToken.None);
+
     private static T Find<T>(Window window, string name) where T : Control => window.FindControl<T>(name)!;
 
     private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -53,7 +60,7 @@ public class DesktopWindowTests
     }
 
     [Fact]
-    public Task UnlockWindowCreatesAVaultThenOpensItWithThePinAndCountsAWrongOne() => Session.Dispatch(async () =>
+    public Task UnlockWindowCreatesAVaultThenOpensItWithThePinAndCountsAWrongOne() => Run(async () =>
     {
         var settings = new AppSettings();
         var wizard = new UnlockWindow(settings);
@@ -94,7 +101,7 @@ public class DesktopWindowTests
         Assert.Equal(0, settings.FailedAttempts);
         opened!.Dispose();
         unlock.Close();
-    }, CancellationToken.None);
+    });
 
     [Fact]
     public Task EditorFormatsTheSelectionAndContinuesAndEndsLists() => Session.Dispatch(() =>
@@ -135,7 +142,7 @@ public class DesktopWindowTests
     }, CancellationToken.None);
 
     [Fact]
-    public Task DroppingFilesAttachesThemAndAsksToImportMarkdown() => Session.Dispatch(async () =>
+    public Task DroppingFilesAttachesThemAndAsksToImportMarkdown() => Run(async () =>
     {
         var folder = Path.Combine(Home, "drop");
         Argon2Params.WrapFloor = Argon2Params.Fast;
@@ -162,5 +169,5 @@ public class DesktopWindowTests
         Assert.Empty(vault.Attachments.GetForNote(window.Model.SelectedNote!.Id));
         window.PrepareForLock();
         window.Close();
-    }, CancellationToken.None);
+    });
 }
