@@ -152,7 +152,9 @@ public sealed class MarkdownRenderer
                     AddChildren(list.Blocks, footnote);
                     if (list.Blocks.FirstBlock is Paragraph first)
                     {
-                        first.Inlines.InsertBefore(first.Inlines.FirstInline, new Run($"[{footnote.Order}] "));
+                        var number = new Run($"[{footnote.Order}] ");
+                        if (first.Inlines.FirstInline is { } head) first.Inlines.InsertBefore(head, number);
+                        else first.Inlines.Add(number);
                     }
                     section.Blocks.Add(list);
                 }
