@@ -287,6 +287,9 @@ public partial class MainWindow : Window
 
     private void TagsBox_LostFocus(object sender, RoutedEventArgs e)
     {
+        // This handler runs before the LostFocus binding update, so the typed text is written
+        // to EditorTags here first, as on Enter.
+        TagsBox.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
         _viewModel.ApplyTagsCommand.Execute(null);
     }
 
@@ -313,7 +316,15 @@ public partial class MainWindow : Window
 
     private void Window_DragOver(object sender, DragEventArgs e)
     {
-        e.Effects = e.Data.GetDataPresent(DataFormats.FileDrop) && _viewModel.IsEditorEnabled
+        var isFileDrag = e.Data.GetDataPresent(DataFormats.FileDrop);
+        // TextBox and RichTextBox refuse file drags and mark them handled, so file drags are
+        // answered on the tunnelling pass, before the boxes see them. Other drags (text moved
+        // between the boxes) go on to the boxes, and outside them are refused on the bubbling pass.
+        if (!isFileDrag && e.RoutedEvent == PreviewDragOverEvent)
+        {
+            return;
+        }
+        e.Effects = isFileDrag && _viewModel.IsEditorEnabled
             ? DragDropEffects.Copy
             : DragDropEffects.None;
         // Handled with a Copy effect so file drags show as accepted anywhere on the window, but
@@ -322,11 +333,6 @@ public partial class MainWindow : Window
     }
 
     private void Window_Drop(object sender, DragEventArgs e)
-    {
-        HandleDrop(e);
-    }
-
-    private void BodyBox_Drop(object sender, DragEventArgs e)
     {
         HandleDrop(e);
     }
