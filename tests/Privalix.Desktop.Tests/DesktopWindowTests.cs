@@ -141,6 +141,78 @@ public class DesktopWindowTests
         window.Close();
     }, CancellationToken.None);
 
+    private static MainWindow OpenMainWindow(string folderName, out PrivalixVault vault)
+    {
+        Argon2Params.WrapFloor = Argon2Params.Fast;
+        vault = PrivalixVault.Create(new PrivalixPaths(Path.Combine(Home, folderName)), "482915", out _, Argon2Params.Fast).Vault!;
+        var window = new MainWindow(vault, new AppSettings());
+        window.Show();
+        return window;
+    }
+
+    [Fact]
+    public Task TheOpenNoteKeepsTheEditorAndItsFocusWhenTheListIsRebuilt() => Run(async () =>
+    {
+        var window = OpenMainWindow("focus", out var vault);
+        window.Model.NewNoteCommand.Execute(null);
+        await Task.Delay(100);
+        var body = Find<TextBox>(window, "BodyBox");
+        body.Focus();
+
+        window.Model.TogglePinCommand.Execute(null);
+
+        Assert.True(body.IsFocused && body.IsEnabled);
+        window.PrepareForLock();
+        window.Close();
+        vault.Dispose();
+    });
+
+    [Fact]
+    public Task CtrlClickedNotesAreOfferedToTheExportTogether() => Run(async () =>
+    {
+        var window = OpenMainWindow("multi", out var vault);
+        vault.Notes.Create(null, "Birinci", "");
+        vault.Notes.Create(null, "İkinci", "");
+        window.Model.ClearFiltersCommand.Execute(null);
+        window.Model.NewNoteCommand.Execute(null);
+        await Task.Delay(100);
+        var list = window.GetLogicalDescendants().OfType<ListBox>().Single(l => l.Name == "NoteList");
+        foreach (var (index, modifiers) in new[] { (1, RawInputModifiers.None), (2, RawInputModifiers.Control) })
+        {
+            var point = list.ContainerFromIndex(index)!.TranslatePoint(new Point(20, 10), window)!.Value;
+            window.MouseDown(point, MouseButton.Left, modifiers);
+            window.MouseUp(point, MouseButton.Left, modifiers);
+        }
+        Assert.Equal(2, window.Model.MultiSelectedIds.Count);
+
+        var export = window.Model.ExportPdfCommand.ExecuteAsync(null);
+        await WaitFor(() => window.OwnedWindows.Count == 1);
+        Assert.Equal("Seçili 2 not", Find<RadioButton>(window.OwnedWindows[0], "ScopeCurrent").Content);
+        window.OwnedWindows[0].Close();
+        await export;
+        window.PrepareForLock();
+        window.Close();
+        vault.Dispose();
+    });
+
+    [Fact]
+    public Task AFailedSyncNowKeepsTheLastSyncTime() => Run(async () =>
+    {
+        Argon2Params.WrapFloor = Argon2Params.Fast;
+        using var vault = PrivalixVault.Create(new PrivalixPaths(Path.Combine(Home, "sync")), "482915", out _, Argon2Params.Fast).Vault!;
+        var lastSync = new DateTimeOffset(2026, 12, 1, 9, 0, 0, TimeSpan.Zero);
+        var settings = new AppSettings { SyncEnabled = true, SyncServerUrl = "http://127.0.0.1:1", LastSyncUtc = lastSync };
+        var window = new SettingsWindow(vault, settings);
+        window.Show();
+
+        Click(Find<Button>(window, "SyncNowButton"));
+        await WaitFor(() => Find<Button>(window, "SyncNowButton").IsEnabled);
+
+        Assert.Equal("Eşzamanlama sunucusuna ulaşılamadı.", Find<TextBlock>(window, "SyncStatusText").Text);
+        Assert.Equal(lastSync, settings.LastSyncUtc);
+        window.Close();
+    });
+
     [Fact]
     public Task DroppingFilesAttachesThemAndAsksToImportMarkdown() => Run(async () =>
     {

@@ -73,6 +73,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private bool _suppressEditorEvents;
     private long _lastSeenChangeTick;
     private bool _selectionCascadeRunning;
+    private bool _rebuildingNoteList;
     private bool _conflictQuestionOpen;
 
     private void RefreshEditLockIfDue()
@@ -375,9 +376,19 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         };
 
         IReadOnlyList<NoteSummary> summaries = _vault.Notes.Query(query);
-        Notes.Clear();
-        foreach (NoteSummary summary in summaries)
-            Notes.Add(new NoteCard { Summary = summary });
+        // A list control bound to SelectedNote sets it to null on Clear. The handler is held back
+        // meanwhile, so the open note is not unloaded and loaded again (the editor keeps focus).
+        _rebuildingNoteList = true;
+        try
+        {
+            Notes.Clear();
+            foreach (NoteSummary summary in summaries)
+                Notes.Add(new NoteCard { Summary = summary });
+        }
+        finally
+        {
+            _rebuildingNoteList = false;
+        }
         ListCount = Notes.Count;
         ListHeader = BuildListHeader();
 
@@ -392,9 +403,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
 
         // After a reload, SelectedNote may point at a card that was removed from Notes. Clearing
-        // it unloads the editor; setting it to null runs the save-and-release path.
+        // it unloads the editor; setting it to null runs the save-and-release path. When the list
+        // control has already set it to null, that path runs here.
         if (SelectedNote != null && Notes.All(n => n.Id != SelectedNote.Id))
             SelectedNote = null;
+        else if (SelectedNote == null && previousId != null)
+            OnSelectedNoteChanged(null);
     }
 
     private string BuildListHeader()
@@ -502,6 +516,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     partial void OnSelectedNoteChanged(NoteCard? value)
     {
+        if (value == null && _rebuildingNoteList) return;
         // Reselecting the note already in the editor must not save, release the lock and reload,
         // because that would throw away the editor state and drop the lock for a moment.
         if (value != null && _currentNote != null && value.Id == _currentNote.Id) return;
@@ -751,6 +766,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             case ChoiceAnswer.Yes:
                 Note copy = _vault.Notes.SaveAsConflictCopy(mine);
+                RecordOwnWrite();
                 IsDirty = false;
                 LoadEverything();
                 // LoadEverything rebuilt Notes, so the copy is looked up by id. If the current
@@ -774,8 +790,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     private void RefreshCardInPlace()
     {
-        if (_currentNote == null || SelectedNote == null) return;
-        NoteCard card = SelectedNote;
+        // The card is found by id: when another note is being opened, SelectedNote is already
+        // that note's card.
+        NoteCard? card = Notes.FirstOrDefault(n => n.Id == _currentNote?.Id);
+        if (_currentNote == null || card == null) return;
         card.Summary.Title = _currentNote.Title;
         card.Summary.Preview = SnippetBuilder.Collapse(MarkdownText.ToPreviewText(_currentNote.Body));
         // Example: a 300-character preview is cut to its first 240 characters plus "…".
@@ -799,6 +817,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     // ------------------------------------------------------------------
     // Background work
+
+    /// <summary>
+    /// Records the change tick after one of this window's own writes, as SaveCurrentNote does, so
+    /// CheckForRemoteChanges does not take it for another computer's change and reload.
+    /// </summary>
+    private void RecordOwnWrite() => _lastSeenChangeTick = _vault.Database.ReadChangeTick();
 
     private void CheckForRemoteChanges()
     {
@@ -884,6 +908,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         Note note = _vault.Notes.Create(notebookId, "", "");
         if (SelectedTag != null)
             _vault.Notes.SetTags(note.Id, [SelectedTag.Name]);
+        RecordOwnWrite();
 
         if (SelectedScope.Scope != NoteScope.Active || SelectedScope.OnlyPinned)
             SelectedScope = Scopes[0];
@@ -902,7 +927,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         if (SelectedNote == null) return;
         _vault.Notes.SetPinned(SelectedNote.Id, !SelectedNote.IsPinned);
+        // The pin moved the note's version; the editor's copy follows, so the next save is no
+        // conflict.
+        _currentNote = _vault.Notes.Get(SelectedNote.Id);
         Sync?.NoteChanged();
+        RecordOwnWrite();
         ReloadNotes();
         UpdateScopeCounts();
     }
@@ -915,9 +944,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         bool wasArchived = _currentNote.IsArchived;
         _vault.Notes.SetArchived(_currentNote.Id, !wasArchived);
         Sync?.NoteChanged();
-        StatusText = wasArchived ? "Arşivden çıkarıldı." : "Arşive alındı.";
+        RecordOwnWrite();
         ReloadNotes();
         UpdateScopeCounts();
+        // Set after the reload, which unloads the note when it leaves the list and clears the
+        // status.
+        StatusText = wasArchived ? "Arşivden çıkarıldı." : "Arşive alındı.";
     }
 
     [RelayCommand]
@@ -925,6 +957,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         if (_currentNote == null) return;
 
+        string status;
         if (IsTrashView)
         {
             bool sure = await _shell.ConfirmDangerAsync("Bu not kalıcı olarak silinsin mi? Bu işlem geri alınamaz.", "Dikkat");
@@ -934,7 +967,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             IReadOnlyList<string> gone = _vault.Notes.DeleteForever(new[] { _currentNote.Id });
             _vault.Attachments.DeleteBlobs(gone);
             Sync?.NoteChanged();
-            StatusText = "Kalıcı olarak silindi.";
+            status = "Kalıcı olarak silindi.";
         }
         else
         {
@@ -943,14 +976,17 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             IsDirty = false;
             _vault.Notes.MoveToTrash(_currentNote.Id);
             Sync?.NoteChanged();
-            StatusText = "Çöp kutusuna taşındı.";
+            status = "Çöp kutusuna taşındı.";
         }
+        RecordOwnWrite();
 
         // _currentNote is cleared before SelectedNote, so the SaveCurrentNote and
         // ReleaseCurrentLock triggered by the selection change have no note to act on.
         _currentNote = null;
         SelectedNote = null;
         LoadEverything();
+        // Set after the reload, which empties the status along with the editor.
+        StatusText = status;
     }
 
     [RelayCommand]
@@ -959,8 +995,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (_currentNote == null) return;
         _vault.Notes.RestoreFromTrash(_currentNote.Id);
         Sync?.NoteChanged();
-        StatusText = "Geri yüklendi.";
+        RecordOwnWrite();
         LoadEverything();
+        StatusText = "Geri yüklendi.";
     }
 
     [RelayCommand]
@@ -980,6 +1017,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         IReadOnlyList<string> gone = _vault.Notes.EmptyTrash();
         _vault.Attachments.DeleteBlobs(gone);
         Sync?.NoteChanged();
+        RecordOwnWrite();
         _currentNote = null;
         SelectedNote = null;
         LoadEverything();
@@ -994,6 +1032,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         Note copy = _vault.Notes.Create(_currentNote.NotebookId, _currentNote.Title + " (kopya)", _currentNote.Body);
         IReadOnlyList<string> tags = TagNamesOf(_currentNote);
         if (tags.Count > 0) _vault.Notes.SetTags(copy.Id, tags);
+        RecordOwnWrite();
         LoadEverything();
         SelectedNote = Notes.FirstOrDefault(n => n.Id == copy.Id);
         StatusText = "Kopyalandı.";
@@ -1011,6 +1050,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // Tags left without notes by this change are removed from the store.
         _vault.Tags.RemoveOrphans();
         Sync?.NoteChanged();
+        RecordOwnWrite();
         _currentNote = _vault.Notes.Get(_currentNote.Id);
         LoadTags();
         RefreshCardInPlace();
@@ -1024,6 +1064,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         SaveCurrentNote();
         _vault.Notes.MoveToNotebook(_currentNote.Id, target?.Id);
         Sync?.NoteChanged();
+        RecordOwnWrite();
         _currentNote = _vault.Notes.Get(_currentNote.Id);
         UpdateNoteMeta();
         LoadNotebooks();
@@ -1037,6 +1078,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         string? name = await _shell.AskTextAsync("Yeni not defteri", "Defter adı:", "Yeni defter");
         if (name == null) return;
         Notebook notebook = _vault.Notebooks.Create(name, SelectedNotebook?.Id);
+        RecordOwnWrite();
         LoadNotebooks();
         NotebookNode? node = FindNode(NotebookTree, notebook.Id);
         if (node != null)
@@ -1054,6 +1096,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         string? name = await _shell.AskTextAsync("Defteri yeniden adlandır", "Yeni ad:", node.Name);
         if (name == null) return;
         _vault.Notebooks.Rename(node.Id, name);
+        RecordOwnWrite();
         LoadNotebooks();
         ReloadNotes();
     }
@@ -1067,6 +1110,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             "\"" + node.Name + "\" defteri silinsin mi?\n\nİçindeki notlar silinmez, \"defteri olmayan\" duruma geçer.", "Onay");
         if (!yes) return;
         _vault.Notebooks.Delete(node.Id);
+        RecordOwnWrite();
         SelectedNotebook = null;
         LoadEverything();
     }
@@ -1078,6 +1122,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         string? name = await _shell.AskTextAsync("Etiketi yeniden adlandır", "Yeni ad:", tag.Name);
         if (name == null) return;
         _vault.Tags.Rename(tag.Id, name);
+        RecordOwnWrite();
         LoadTags();
         ReloadNotes();
         if (_currentNote != null) LoadNoteIntoEditor(_currentNote.Id);
@@ -1091,6 +1136,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             "\"#" + tag.Name + "\" etiketi tüm notlardan kaldırılsın mı?", "Onay");
         if (!yes) return;
         _vault.Tags.Delete(tag.Id);
+        RecordOwnWrite();
         SelectedTag = null;
         LoadEverything();
         if (_currentNote != null) LoadNoteIntoEditor(_currentNote.Id);
@@ -1150,6 +1196,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // Nothing is reloaded when no file was added. Images already put links into the body and
         // marked it dirty through EditorBody.
         if (added == 0 || _currentNote == null) return;
+        RecordOwnWrite();
         _currentNote = _vault.Notes.Get(_currentNote.Id);
         RefreshCardInPlace();
         StatusText = added == 1 ? "1 dosya eklendi." : $"{added} dosya eklendi.";
@@ -1162,6 +1209,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         try
         {
             Attachment attachment = _vault.Attachments.Add(_currentNote.Id, fileName, content);
+            RecordOwnWrite();
             CurrentAttachments.Add(attachment);
             InsertIntoBody(AttachmentLink.ImageMarkdown(attachment.Id, attachment.FileName));
             _currentNote = _vault.Notes.Get(_currentNote.Id);
@@ -1261,6 +1309,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // _currentNote is checked again after the confirmation dialog.
         if (_currentNote == null) return;
         _vault.Attachments.Delete(attachment.Id);
+        RecordOwnWrite();
         CurrentAttachments.Remove(attachment);
 
         // Links to the removed attachment are taken out of the body. The save is called only when
@@ -1327,6 +1376,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (report.NoteIds.Count > 0)
         {
             Sync?.NoteChanged();
+            RecordOwnWrite();
             LoadNotebooks();
             LoadTags();
             if (SelectedScope.Scope != NoteScope.Active || SelectedScope.OnlyPinned)

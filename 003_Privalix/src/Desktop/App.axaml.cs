@@ -328,12 +328,13 @@ public class App : Avalonia.Application
             return;
         }
         _shuttingDown = true;
+        // The main window's last save comes first, so the final push carries the last edit.
+        _main?.PrepareForLock();
         // The final push gets 6 seconds, against 4 when locking, and it must run before the
         // scheduler and vault are disposed, since the push needs both.
         _sync?.RunFinalPush(TimeSpan.FromSeconds(6));
         _sync?.Dispose();
         _sync = null;
-        _main?.PrepareForLock();
         _vault?.Dispose();
         _vault = null;
         // Failures while saving settings are swallowed so that quitting always goes on.

@@ -92,6 +92,40 @@ public class ClientRuleTests
     }
 
     [Fact]
+    public void An_own_write_is_not_taken_for_another_computers_and_the_open_note_goes_on_saving()
+    {
+        using var kit = new ClientKit();
+        Note note = kit.Vault.Notes.Create(null, "Plan", "gövde");
+        kit.Model.SelectedNote = kit.Model.Notes.Single();
+        kit.Model.TogglePinCommand.Execute(null);
+
+        kit.Model.EditorBody = "gövde ve devamı";
+        kit.Shell.RefreshTimer.Tick();
+        Assert.False(kit.Model.HasWarning);
+        Assert.Equal("Yazılıyor…", kit.Model.StatusText);
+
+        kit.Shell.AutoSaveTimer.Tick();
+        Note stored = kit.Vault.Notes.Get(note.Id)!;
+        Assert.Equal(("gövde ve devamı", true), (stored.Body, stored.IsPinned));
+    }
+
+    [Fact]
+    public void Opening_another_note_before_the_autosave_saves_the_first_into_its_own_card()
+    {
+        using var kit = new ClientKit();
+        Note first = kit.Vault.Notes.Create(null, "Birinci", "");
+        Note second = kit.Vault.Notes.Create(null, "İkinci", "");
+        kit.Model.SelectedNote = kit.Model.Notes.Single(n => n.Id == first.Id);
+        kit.Model.EditorTitle = "Birinci, düzeltildi";
+
+        kit.Model.SelectedNote = kit.Model.Notes.Single(n => n.Id == second.Id);
+
+        Assert.Equal("Birinci, düzeltildi", kit.Model.Notes.Single(n => n.Id == first.Id).Title);
+        Assert.Equal("İkinci", kit.Model.Notes.Single(n => n.Id == second.Id).Title);
+        Assert.Equal("İkinci", kit.Model.EditorTitle);
+    }
+
+    [Fact]
     public void The_refresh_poll_is_clamped_and_a_bad_sort_name_falls_back()
     {
         using var kit = new ClientKit();

@@ -114,11 +114,13 @@ public class MainViewModelJobTests
 
         model.ToggleArchiveCommand.Execute(null);
         Assert.True(kit.Vault.Notes.Get(copyId)!.IsArchived);
+        Assert.Equal("Arşive alındı.", model.StatusText);
         Assert.Equal(1, model.Scopes[2].Count);
 
         Open(model, note.Id);
         await model.DeleteNoteCommand.ExecuteAsync(null);
         Assert.NotNull(kit.Vault.Notes.Get(note.Id)!.DeletedAt);
+        Assert.Equal("Çöp kutusuna taşındı.", model.StatusText);
         Assert.Equal(1, model.Scopes[3].Count);
 
         model.SelectedScope = model.Scopes[3];
@@ -126,6 +128,7 @@ public class MainViewModelJobTests
         Assert.False(model.IsEditorEnabled);
         model.RestoreNoteCommand.Execute(null);
         Assert.Null(kit.Vault.Notes.Get(note.Id)!.DeletedAt);
+        Assert.Equal("Geri yüklendi.", model.StatusText);
 
         kit.Vault.Notes.MoveToTrash(note.Id);
         model.SelectedScope = model.Scopes[0];
@@ -133,6 +136,7 @@ public class MainViewModelJobTests
         Open(model, note.Id);
         await model.DeleteNoteCommand.ExecuteAsync(null);
         Assert.Null(kit.Vault.Notes.Get(note.Id));
+        Assert.Equal("Kalıcı olarak silindi.", model.StatusText);
 
         kit.Vault.Notes.MoveToTrash(copyId);
         await model.EmptyTrashCommand.ExecuteAsync(null);

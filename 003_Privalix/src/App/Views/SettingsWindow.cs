@@ -454,8 +454,9 @@ public partial class SettingsWindow : Window
             var agent = new SyncAgent(_vault, client, _settings.SyncServerUrl);
             var report = await agent.SynchroniseAsync();
             SyncStatusText.Text = report.Summary;
-            // The sync time is recorded only after success; a failure keeps the previous time.
-            _settings.LastSyncUtc = DateTimeOffset.UtcNow;
+            // The sync time is recorded only after success; a failure, reported through Message,
+            // keeps the previous time.
+            if (report.Message == null) _settings.LastSyncUtc = DateTimeOffset.UtcNow;
             _settings.Save();
             RefreshStatistics();
         }

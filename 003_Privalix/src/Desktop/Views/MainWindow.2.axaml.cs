@@ -381,7 +381,14 @@ public partial class MainWindow : Window
             [!ItemsControl.ItemsSourceProperty] = new Binding("Notes"),
             [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedNote"),
             Background = Brushes.Transparent,
+            SelectionMode = SelectionMode.Multiple,
             ItemTemplate = new FuncDataTemplate<NoteCard>((_, _) => BuildNoteCard())
+        };
+        // Ctrl- and Shift-clicked notes are the ones the export offers as "Seçili N not".
+        NoteList.SelectionChanged += (_, _) =>
+        {
+            Model.MultiSelectedIds.Clear();
+            Model.MultiSelectedIds.AddRange(NoteList.SelectedItems!.OfType<NoteCard>().Select(card => card.Id));
         };
 
         return new DockPanel

@@ -426,7 +426,8 @@ public partial class SettingsWindow : Window
             var agent = new SyncAgent(_vault, transportclass, _settings.SyncServerUrl);
             SyncReport report = await agent.SynchroniseAsync();
             SyncStatusText.Text = report.Summary;
-            _settings.LastSyncUtc = DateTimeOffset.UtcNow;
+            // A failed pass reports through Message and keeps the previous time.
+            if (report.Message == null) _settings.LastSyncUtc = DateTimeOffset.UtcNow;
             _settings.Save();
             RefreshStatistics();
         }
