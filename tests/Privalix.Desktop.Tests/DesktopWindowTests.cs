@@ -106,10 +106,8 @@ public class DesktopWindowTests
     [Fact]
     public Task EditorFormatsTheSelectionAndContinuesAndEndsLists() => Session.Dispatch(() =>
     {
-        var folder = Path.Combine(Home, "editor");
-        using var vault = PrivalixVault.Create(new PrivalixPaths(folder), "482915", out _, Argon2Params.Fast).Vault!;
-        var window = new MainWindow(vault, new AppSettings());
-        window.Show();
+        using var vault = NewVault("editor");
+        var window = OpenMainWindow(vault);
         window.Model.NewNoteCommand.Execute(null);
         var body = Find<TextBox>(window, "BodyBox");
 
@@ -141,10 +139,14 @@ public class DesktopWindowTests
         window.Close();
     }, CancellationToken.None);
 
-    private static MainWindow OpenMainWindow(string folderName, out PrivalixVault vault)
+    private static PrivalixVault NewVault(string folderName)
     {
         Argon2Params.WrapFloor = Argon2Params.Fast;
-        vault = PrivalixVault.Create(new PrivalixPaths(Path.Combine(Home, folderName)), "482915", out _, Argon2Params.Fast).Vault!;
+        return PrivalixVault.Create(new PrivalixPaths(Path.Combine(Home, folderName)), "482915", out _, Argon2Params.Fast).Vault!;
+    }
+
+    private static MainWindow OpenMainWindow(PrivalixVault vault)
+    {
         var window = new MainWindow(vault, new AppSettings());
         window.Show();
         return window;
@@ -153,7 +155,8 @@ public class DesktopWindowTests
     [Fact]
     public Task TheOpenNoteKeepsTheEditorAndItsFocusWhenTheListIsRebuilt() => Run(async () =>
     {
-        var window = OpenMainWindow("focus", out var vault);
+        using var vault = NewVault("focus");
+        var window = OpenMainWindow(vault);
         window.Model.NewNoteCommand.Execute(null);
         await Task.Delay(100);
         var body = Find<TextBox>(window, "BodyBox");
@@ -164,13 +167,13 @@ public class DesktopWindowTests
         Assert.True(body.IsFocused && body.IsEnabled);
         window.PrepareForLock();
         window.Close();
-        vault.Dispose();
     });
 
     [Fact]
     public Task CtrlClickedNotesAreOfferedToTheExportTogether() => Run(async () =>
     {
-        var window = OpenMainWindow("multi", out var vault);
+        using var vault = NewVault("multi");
+        var window = OpenMainWindow(vault);
         vault.Notes.Create(null, "Birinci", "");
         vault.Notes.Create(null, "İkinci", "");
         window.Model.ClearFiltersCommand.Execute(null);
@@ -192,14 +195,12 @@ public class DesktopWindowTests
         await export;
         window.PrepareForLock();
         window.Close();
-        vault.Dispose();
     });
 
     [Fact]
     public Task AFailedSyncNowKeepsTheLastSyncTime() => Run(async () =>
     {
-        Argon2Params.WrapFloor = Argon2Params.Fast;
-        using var vault = PrivalixVault.Create(new PrivalixPaths(Path.Combine(Home, "sync")), "482915", out _, Argon2Params.Fast).Vault!;
+        using var vault = NewVault("sync");
         var lastSync = new DateTimeOffset(2026, 12, 1, 9, 0, 0, TimeSpan.Zero);
         var settings = new AppSettings { SyncEnabled = true, SyncServerUrl = "http://127.0.0.1:1", LastSyncUtc = lastSync };
         var window = new SettingsWindow(vault, settings);
@@ -216,11 +217,8 @@ public class DesktopWindowTests
     [Fact]
     public Task DroppingFilesAttachesThemAndAsksToImportMarkdown() => Run(async () =>
     {
-        var folder = Path.Combine(Home, "drop");
-        Argon2Params.WrapFloor = Argon2Params.Fast;
-        using var vault = PrivalixVault.Create(new PrivalixPaths(folder), "482915", out _, Argon2Params.Fast).Vault!;
-        var window = new MainWindow(vault, new AppSettings());
-        window.Show();
+        using var vault = NewVault("drop");
+        var window = OpenMainWindow(vault);
         window.Model.NewNoteCommand.Execute(null);
         var open = window.Model.SelectedNote!.Id;
         var files = Directory.CreateDirectory(Path.Combine(Home, "dropped")).FullName;

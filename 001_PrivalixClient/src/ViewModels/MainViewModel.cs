@@ -720,7 +720,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 // Our own save moves the change tick. Recording it here stops
                 // CheckForRemoteChanges from treating this write as a remote change and reloading
                 // the editor.
-                _lastSeenChangeTick = _vault.Database.ReadChangeTick();
+                RecordOwnWrite();
                 Sync?.NoteChanged();
                 break;
 
