@@ -101,6 +101,21 @@ public class DesktopWindowTests
         Assert.Equal(0, settings.FailedAttempts);
         opened!.Dispose();
         unlock.Close();
+
+        // Locked out: neither a recovery code nor picking the same vault again gets around the wait.
+        settings.FailedAttempts = LockoutPolicy.FreeAttempts;
+        settings.LastFailureUtc = DateTimeOffset.UtcNow;
+        var locked = new UnlockWindow(settings);
+        locked.Show();
+        Click(ButtonWith(locked, "PIN'i unuttum"));
+        Find<TextBox>(locked, "RecoveryBox").Text = "AAAAA-BBBBB-CCCCC-DDDDD";
+        var recovery = Find<Control>(locked, "RecoveryPanel").GetLogicalDescendants().OfType<Button>().First();
+        Assert.False(recovery.IsEnabled);
+        Click(ButtonWith(locked, "Başka defter aç"));
+        Click(ButtonWith(locked, "Bu bilgisayarda başla"));
+        Assert.Equal(LockoutPolicy.FreeAttempts, settings.FailedAttempts);
+        Assert.False(Find<TextBox>(locked, "PinBox").IsEnabled);
+        locked.Close();
     });
 
     [Fact]

@@ -916,12 +916,15 @@ public partial class SettingsWindow : Window
         Mouse.OverrideCursor = Cursors.Wait;
         try
         {
-            // There is no catch here, so a failure propagates after the cursor is reset.
             var (removed, bytes) = _vault.Attachments.CleanUpOrphanBlobs();
             Dialogs.Info(this, removed == 0
                 ? "Temizlenecek artık dosya yok."
                 : $"{removed} artık dosya silindi, {MimeTypes.HumanSize(bytes)} yer açıldı.", "Privalix");
             RefreshStatistics();
+        }
+        catch (Exception x)
+        {
+            Dialogs.Error(this, "Temizlik başarısız: " + x.Message, "Privalix");
         }
         finally
         {

@@ -315,13 +315,15 @@ public partial class UnlockWindow : Window
         }
 
         _chosenFolder = folder;
+        bool sameVault = string.Equals(_settings.VaultFolder, Path.GetFullPath(folder), StringComparison.OrdinalIgnoreCase);
         // Saved at once, so the choice survives an unfinished setup.
         _settings.RememberVault(folder);
         _settings.Save();
 
         if (new PrivalixPaths(folder).VaultExists)
         {
-            _settings.ResetFailedAttempts();
+            // Picking the same vault again keeps its failure count and any lockout.
+            if (!sameVault) _settings.ResetFailedAttempts();
             ShowPinPanel();
             _lockoutTimer.Start();
         }

@@ -76,7 +76,9 @@ public sealed class DevicesWindow : Window
                 : $"Bu hesapta cihaz sınırı yok; son 30 günde {list.Devices.Count} cihaz bağlandı.";
 
             // The current device is found by matching its Id against list.Current. Only that row
-            // is marked and left without a remove button.
+            // is marked and left without a remove button. The rows are cleared again here, so a
+            // reload that overlapped this one leaves no cards of its own behind.
+            _rows.Children.Clear();
             foreach (var device in list.Devices)
                 _rows.Children.Add(Row(device, isThis: device.Id == list.Current));
         }

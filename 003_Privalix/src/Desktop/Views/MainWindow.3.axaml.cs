@@ -20,9 +20,8 @@ namespace Privalix.Desktop.Views
         /// </summary>
         public static readonly FuncDataTemplate<object> NameKindRowTemplate = new((_, _) =>
         {
-            // Column 1 has width 0, so the Kind text gets no space unless the grid is given more
-            // room.
-            var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("1*,0") };
+            // Column 1 is as wide as the Kind text; the name takes the rest.
+            var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("1*,Auto") };
             grid.ContextMenu = new ContextMenu
             {
                 Items = { BuildMenuItem("Yeniden adlandır", "RenameNotebookCommand"), BuildMenuItem("Sil", "DeleteNotebookCommand") }

@@ -15,14 +15,13 @@ public partial class MainWindow : Window
     // Sayfa satırı: [başlık (kalan alan)] [ikincil metin]
     private static Grid BuildTagItem()
     {
-        // The second column is fixed at zero pixels, so the muted detail text is collapsed and the
-        // title takes all the width.
+        // The second column is as wide as the muted detail text, and the title takes the rest.
         var grid = new Grid
         {
             ColumnDefinitions = new ColumnDefinitions
             {
                 new ColumnDefinition(new GridLength(1, GridUnitType.Star)),
-                new ColumnDefinition(new GridLength(0, GridUnitType.Pixel)),
+                new ColumnDefinition(GridLength.Auto),
             }
         };
 

@@ -265,7 +265,7 @@ public partial class MainWindow : Window
                 await clipboard.TryGetBitmapAsync() is { } bitmap)
             {
                 using var ms = new MemoryStream();
-                bitmap.Save(ms);
+                using (bitmap) bitmap.Save(ms);
                 Model.AttachImageBytes(ms.ToArray(), $"yapistirilan-{DateTime.Now:yyyyMMdd-HHmmss}.png");
                 return;
             }
@@ -358,10 +358,14 @@ public partial class MainWindow : Window
             return false;
 
         string prefix;
-        // Ordered lists count up: "  3. " continues as "  4. ". A very long digit run overflows
-        // int.Parse and throws.
+        // Ordered lists count up: "  3. " continues as "  4. ". A number too long for an int is
+        // no list item, as in the text-only check for other lines.
         if (m.Groups[3].Success)
-            prefix = m.Groups[1].Value + (int.Parse(m.Groups[3].Value) + 1) + ". ";
+        {
+            if (!int.TryParse(m.Groups[3].Value, out var number))
+                return false;
+            prefix = m.Groups[1].Value + (number + 1) + ". ";
+        }
         else if (m.Groups[2].Value.StartsWith("- [", StringComparison.Ordinal))
             prefix = m.Groups[1].Value + "- [ ] ";
         else

@@ -93,6 +93,7 @@ public sealed class PairingWindow : Window
             // Stop the timer so a later tick cannot call Close on a window that is already closed.
             // The bitmap is released with it.
             _countdown.Stop();
+            (image.Source as IDisposable)?.Dispose();
             image.Source = null;
         };
     }

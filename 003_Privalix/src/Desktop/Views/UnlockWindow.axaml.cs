@@ -222,6 +222,7 @@ public partial class UnlockWindow : Window
         bool locked = remaining > TimeSpan.Zero;
         UnlockButton.IsEnabled = !locked;
         PinBox.IsEnabled = !locked;
+        RecoveryButton.IsEnabled = !locked;
         if (locked)
         {
             // Seconds are rounded up, so 2.3 s left shows as 3 and the display never reads 0 while
@@ -332,6 +333,7 @@ public partial class UnlockWindow : Window
         }
 
         _chosenFolder = folder;
+        bool sameVault = _settings.VaultFolder == Path.GetFullPath(folder);
         // The folder is saved before checking whether it already holds a vault, so the choice
         // survives even if setup is not finished.
         _settings.RememberVault(folder);
@@ -340,8 +342,8 @@ public partial class UnlockWindow : Window
         if (new PrivalixPaths(folder).VaultExists)
         {
             // Opening an existing vault from a newly picked folder starts with a clean failure
-            // count.
-            _settings.ResetFailedAttempts();
+            // count; picking the same vault again keeps its count and any lockout.
+            if (!sameVault) _settings.ResetFailedAttempts();
             ShowPinPanel();
             _lockoutTimer.Start();
         }
@@ -496,6 +498,8 @@ public partial class UnlockWindow : Window
 
     private async void UnlockWithRecovery_Click(object? sender, RoutedEventArgs e)
     {
+        // The lockout holds for recovery codes as well as PINs.
+        if (RemainingLockout() > TimeSpan.Zero) return;
         var folder = _settings.VaultFolder;
         if (string.IsNullOrWhiteSpace(folder))
         {
