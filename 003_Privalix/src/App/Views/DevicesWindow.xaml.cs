@@ -47,6 +47,8 @@ public partial class DevicesWindow : Window
                 $"Privalix Bulut hesabın en çok {list.Limit ?? 5} cihazda kullanılabilir; şu an {list.Devices.Count} cihaz bağlı. " +
                 "30 gün açılmayan cihaz kendiliğinden listeden düşer. Kaldırdığın cihaz, yer varsa yeniden bağlanabilir.";
 
+            // Cleared again here, so a reload that overlapped this one leaves no rows of its own.
+            DeviceRows.Children.Clear();
             foreach (var device in list.Devices)
             {
                 DeviceRows.Children.Add(Row(device, device.Id == list.Current));
