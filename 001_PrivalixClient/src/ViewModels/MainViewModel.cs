@@ -1120,7 +1120,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         if (tag == null) return;
         string? name = await _shell.AskTextAsync("Etiketi yeniden adlandır", "Yeni ad:", tag.Name);
-        if (name == null) return;
+        // A name that is only '#' marks holds no tag; it is dropped like in ApplyTags, since Rename refuses it.
+        if (name == null || name.Trim().TrimStart('#').Length == 0) return;
         _vault.Tags.Rename(tag.Id, name);
         RecordOwnWrite();
         LoadTags();

@@ -701,6 +701,14 @@ public sealed class NoteStore
         ApplyTags(connection, note);
         Reindex(connection, noteId);
 
+        // The tags are part of the note, so its version moves like on every other write: an editor
+        // still holding the earlier version meets Save's conflict instead of writing its old tags back.
+        using (SqliteCommand bump = SqliteHelpers.Cmd(connection, "UPDATE Notes SET Version = Version + 1 WHERE Id = $id;"))
+        {
+            SqliteHelpers.With(bump, "$id", noteId);
+            bump.ExecuteNonQuery();
+        }
+
         // LocalVersion -1 marks the change as not yet pushed.
         using SqliteCommand sync = SqliteHelpers.Cmd(connection,
             "UPDATE SyncState SET LocalVersion = -1 WHERE NoteId = $id;");

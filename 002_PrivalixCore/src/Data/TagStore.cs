@@ -74,10 +74,15 @@ ORDER BY t.Name COLLATE NOCASE;");
 
     public void Rename(string id, string newName) => _db.Write(conn =>
     {
-        // Unlike GetOrCreate, the name is not stripped of '#' or checked for emptiness here, and
-        // the fold is taken from the untrimmed input.
+        // Cleaned as GetOrCreate cleans a name, so the stored fold is the one its lookup asks for.
+        var clean = newName.Trim().TrimStart('#');
+        if (clean.Length == 0)
+        {
+            throw new ArgumentException("Etiket adı boş olamaz.", nameof(newName));
+        }
+
         using (var command = conn.Cmd("UPDATE Tags SET Name = $name, NameFold = $fold WHERE Id = $id;")
-            .With("$name", newName.Trim()).With("$fold", TurkishText.Fold(newName)).With("$id", id))
+            .With("$name", clean).With("$fold", TurkishText.Fold(clean)).With("$id", id))
         {
             command.ExecuteNonQuery();
         }

@@ -185,7 +185,18 @@ public class VaultJobTests
         Assert.Equal(2, tags["Proje"].NoteCount);
         Assert.Equal(1, tags["Acil"].NoteCount);
 
-        vault.Tags.Rename(tags["Acil"].Tag.Id, "Öncelik");
+        // An editor still holding the note from before SetTags must not write its old tags back.
+        Note editor = vault.Notes.Get(first.Id)!;
+        vault.Notes.SetTags(first.Id, ["Proje"]);
+        editor.Body = "eski kopya";
+        Assert.Equal(SaveOutcome.Conflict, vault.Notes.Save(editor).Outcome);
+        Assert.Single(vault.Notes.Get(first.Id)!.TagIds);
+        vault.Notes.SetTags(first.Id, ["Proje", "Acil"]);
+
+        // A rename is cleaned like a new tag's name, so the tag is found again by that name.
+        vault.Tags.Rename(tags["Acil"].Tag.Id, " #Öncelik ");
+        Assert.Equal(tags["Acil"].Tag.Id, vault.Tags.GetOrCreate("öncelik").Id);
+        Assert.Throws<ArgumentException>(() => vault.Tags.Rename(tags["Acil"].Tag.Id, " # "));
         vault.Tags.Delete(tags["Proje"].Tag.Id);
         Assert.Equal(["başlangıç", "Öncelik"], vault.Tags.GetAllWithCounts().Select(x => x.Tag.Name));
         Assert.Empty(vault.Notes.Get(second.Id)!.TagIds);
