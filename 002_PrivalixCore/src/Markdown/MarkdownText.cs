@@ -77,8 +77,9 @@ public static class MarkdownText
             if (line.Length == 0) continue;
 
             // List, quote and heading markers are stripped first, so "## Plan" and "- Plan" both
-            // give "Plan".
-            var cleaned = line.TrimStart('#', '>', '-', '*', '+', ' ').Trim();
+            // give "Plan". '*' is left to ToPlainText, which drops it as a list marker and as
+            // emphasis on both sides, so "**Plan**" gives "Plan" too.
+            var cleaned = line.TrimStart('#', '>', '-', '+', ' ').Trim();
             // A code fence line is never used as the title.
             if (cleaned.StartsWith("```", StringComparison.Ordinal)) continue;
             if (cleaned.Length == 0) continue;

@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Text;
 using Privalix.Core.Attachments;
+using Privalix.Core.Markdown;
 using Privalix.Core.Search;
 using Privalix.Core.Text;
 
@@ -42,6 +43,13 @@ public class TextAndSearchRuleTests
         Assert.EndsWith("…", snippet);
         Assert.Contains("ŞİRKET", snippet);
         Assert.Equal("a b c", SnippetBuilder.Collapse("  a \n\t b   c "));
+    }
+
+    [Fact]
+    public void Derived_title_drops_list_marks_and_emphasis_on_both_sides()
+    {
+        Assert.Equal("Haftalık plan", MarkdownText.DeriveTitle("**Haftalık plan**\ngövde"));
+        Assert.Equal("Alışveriş", MarkdownText.DeriveTitle("\n* *Alışveriş*"));
     }
 
     [Fact]
