@@ -355,7 +355,9 @@ public sealed class AttachmentStore
         // The hash is bound into the associated data, so a box copied under another blob's name
         // fails to open instead of returning the wrong content.
         var box = AesGcmBox.Seal(_key, content, $"{Aad}/{sha256}");
-        var tmp = path + ".tmp";
+        // A random temp suffix, as in StoreBlobBox, keeps two adds of the same content from
+        // writing and moving one shared temp file.
+        var tmp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         File.WriteAllBytes(tmp, box);
         // The file only becomes visible under its final name once fully written. Overwrite covers
         // a stale target left by a concurrent writer between the existence check and here.
@@ -410,8 +412,7 @@ public sealed class AttachmentStore
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             // A random temp suffix lets two imports of the same hash run at once without
-            // clobbering each other's half-written temp file. WriteBlobIfMissing uses a fixed
-            // ".tmp" name instead.
+            // clobbering each other's half-written temp file.
             var tmp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
             File.WriteAllBytes(tmp, box);
             File.Move(tmp, path, overwrite: true);

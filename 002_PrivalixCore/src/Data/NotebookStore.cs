@@ -70,7 +70,8 @@ VALUES ($id, $parent, $name, $sort, $created, $updated);");
         {
             using (var command = connection.Cmd("UPDATE Notebooks SET Name = $name, UpdatedAt = $updated WHERE Id = $id;"))
             {
-                _ = command.With("$name", newName.Trim())
+                // An empty name falls back to Create's default, so stored names are never empty.
+                _ = command.With("$name", newName.Trim() is { Length: > 0 } name ? name : "Yeni defter")
                     .With("$updated", SqliteHelpers.Iso(DateTimeOffset.UtcNow))
                     .With("$id", id);
                 _ = command.ExecuteNonQuery();

@@ -193,8 +193,17 @@ public sealed class PrivalixDatabase : IDisposable
         connection.Open();
 
         Execute(connection, $"PRAGMA key = \"x'{_keys.DatabaseKeyHex}'\";");
-        // SQLCipher: doğru anahtar verilmiş mi hemen doğrula; yanlışsa burada patlasın.
-        Execute(connection, "SELECT count(*) FROM sqlite_master;");
+        // SQLCipher: doğru anahtar verilmiş mi hemen doğrula; yanlışsa burada patlasın,
+        // ama bağlantı kapatılarak, yoksa dosya açık ve kilitli kalır.
+        try
+        {
+            Execute(connection, "SELECT count(*) FROM sqlite_master;");
+        }
+        catch
+        {
+            connection.Dispose();
+            throw;
+        }
         // TRUNCATE with FULL sync keeps a single database file plus a rollback journal that is
         // truncated rather than deleted, so no WAL side files hold data outside the main file.
         Execute(connection, "PRAGMA journal_mode = TRUNCATE;");

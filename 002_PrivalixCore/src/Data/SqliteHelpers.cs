@@ -46,8 +46,8 @@ internal static class SqliteHelpers
     public static long ExecuteCount(this SqliteConnection connection, string sql)
     {
         using var command = connection.Cmd(sql);
-        // A null scalar counts as zero; SQLite integers come back as long, so the conversion does
-        // not lose range.
-        return Convert.ToInt64(command.ExecuteScalar() ?? 0L);
+        // No row (null) and SQL NULL (DBNull) both count as zero; SQLite integers come back as long,
+        // so the conversion does not lose range.
+        return command.ExecuteScalar() is { } value and not DBNull ? Convert.ToInt64(value) : 0L;
     }
 }

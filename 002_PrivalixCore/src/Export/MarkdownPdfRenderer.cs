@@ -361,10 +361,14 @@ internal sealed class MarkdownPdfRenderer
                     Apply(text.Span($"[{footnote.Footnote.Order}]"), style);
                 break;
 
+            case HtmlEntityInline entity:
+                // Entity'nin çözülmüş karakteri basılır ("&amp;" → "&").
+                Apply(text.Span(entity.Transcoded.ToString()), style);
+                break;
+
             case TaskList:
             case HtmlInline:
-            case HtmlEntityInline:
-                break; // görev kutucuğu liste düzeyinde basılıyor; ham HTML ve entity'ler atlanıyor.
+                break; // görev kutucuğu liste düzeyinde basılıyor; ham HTML atlanıyor.
 
             case ContainerInline container:
                 RenderInlines(text, container, style);
@@ -397,6 +401,8 @@ internal sealed class MarkdownPdfRenderer
         {
             case LiteralInline literal:
                 return literal.Content.ToString();
+            case HtmlEntityInline entity:
+                return entity.Transcoded.ToString();
             case ContainerInline container:
             {
                 var sb = new StringBuilder();
