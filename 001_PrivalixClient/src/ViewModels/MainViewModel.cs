@@ -1111,6 +1111,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (!yes) return;
         _vault.Notebooks.Delete(node.Id);
         RecordOwnWrite();
+        // The open note may have been in a deleted notebook. Its notebook is read again, so a later
+        // save or conflict copy does not write the deleted id back; its unsaved text stays.
+        if (_currentNote != null) _currentNote.NotebookId = _vault.Notes.Get(_currentNote.Id)?.NotebookId;
         SelectedNotebook = null;
         LoadEverything();
     }
@@ -1122,11 +1125,15 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         string? name = await _shell.AskTextAsync("Etiketi yeniden adlandır", "Yeni ad:", tag.Name);
         // A name that is only '#' marks holds no tag; it is dropped like in ApplyTags, since Rename refuses it.
         if (name == null || name.Trim().TrimStart('#').Length == 0) return;
+        SaveCurrentNote();
         _vault.Tags.Rename(tag.Id, name);
         RecordOwnWrite();
         LoadTags();
         ReloadNotes();
-        if (_currentNote != null) LoadNoteIntoEditor(_currentNote.Id);
+        // A note still dirty after the save waits for its conflict's answer; its text stays and
+        // only the tag names are brought up to date.
+        if (_currentNote != null && !IsDirty) LoadNoteIntoEditor(_currentNote.Id);
+        else if (_currentNote != null) EditorTags = string.Join(", ", TagNamesOf(_currentNote));
     }
 
     [RelayCommand]
@@ -1136,11 +1143,15 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         bool yes = await _shell.ConfirmAsync(
             "\"#" + tag.Name + "\" etiketi tüm notlardan kaldırılsın mı?", "Onay");
         if (!yes) return;
+        SaveCurrentNote();
         _vault.Tags.Delete(tag.Id);
+        // Dropped from the open note too, so a conflict copy of its unsaved text does not link it.
+        _currentNote?.TagIds.Remove(tag.Id);
         RecordOwnWrite();
         SelectedTag = null;
         LoadEverything();
-        if (_currentNote != null) LoadNoteIntoEditor(_currentNote.Id);
+        if (_currentNote != null && !IsDirty) LoadNoteIntoEditor(_currentNote.Id);
+        else if (_currentNote != null) EditorTags = string.Join(", ", TagNamesOf(_currentNote));
     }
 
     [RelayCommand]

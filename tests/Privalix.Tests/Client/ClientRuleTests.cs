@@ -66,10 +66,11 @@ public class ClientRuleTests
     }
 
     [Fact]
-    public void A_cancelled_conflict_keeps_the_edit_unsaved()
+    public async Task A_cancelled_conflict_keeps_the_edit_unsaved_through_tag_and_notebook_changes()
     {
         using var kit = new ClientKit();
-        Note note = kit.Vault.Notes.Create(null, "Ortak", "ilk");
+        Note note = kit.Vault.Notes.Create(kit.Vault.Notebooks.Create("Okul").Id, "Ortak", "ilk");
+        kit.Vault.Notes.SetTags(note.Id, ["ev"]);
         kit.Model.SelectedNote = kit.Model.Notes.Single();
         using (PrivalixVault other = kit.OpenOtherSession())
         {
@@ -89,6 +90,19 @@ public class ClientRuleTests
         Assert.Equal("benim", kit.Model.EditorBody);
         Assert.Equal("onların", kit.Vault.Notes.Get(note.Id)!.Body);
         Assert.Single(kit.Vault.Notes.AllNoteIds());
+
+        kit.Shell.TextAnswers.Enqueue("yuva");
+        await kit.Model.RenameTagCommand.ExecuteAsync(kit.Model.Tags.Single());
+        Assert.Equal(("benim", true, "yuva"), (kit.Model.EditorBody, kit.Model.IsDirty, kit.Model.EditorTags));
+        await kit.Model.DeleteNotebookCommand.ExecuteAsync(kit.Model.NotebookTree.Single());
+        await kit.Model.DeleteTagCommand.ExecuteAsync(kit.Model.Tags.Single());
+        Assert.Equal(("benim", true, ""), (kit.Model.EditorBody, kit.Model.IsDirty, kit.Model.EditorTags));
+        Assert.Equal("onların", kit.Vault.Notes.Get(note.Id)!.Body);
+
+        kit.Shell.Choice = ChoiceAnswer.Yes;
+        kit.Model.EditorBody = "benim, kopyada";
+        kit.Shell.AutoSaveTimer.Tick();
+        Assert.Equal("benim, kopyada", kit.Vault.Notes.Get(kit.Model.SelectedNote!.Id)!.Body);
     }
 
     [Fact]

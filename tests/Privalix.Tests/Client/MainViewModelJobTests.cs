@@ -177,6 +177,33 @@ public class MainViewModelJobTests
     }
 
     [Fact]
+    public async Task Renaming_or_deleting_a_tag_or_notebook_keeps_the_open_notes_edit()
+    {
+        using var kit = new ClientKit();
+        Notebook book = kit.Vault.Notebooks.Create("Okul");
+        Note note = kit.Vault.Notes.Create(book.Id, "Not", "ilk");
+        kit.Vault.Notes.SetTags(note.Id, ["ev", "iş"]);
+        MainViewModel model = kit.Model;
+        Open(model, note.Id);
+
+        model.EditorBody = "bir";
+        kit.Shell.TextAnswers.Enqueue("yuva");
+        await model.RenameTagCommand.ExecuteAsync(model.Tags.Single(t => t.Name == "ev"));
+        Assert.Equal(("bir", "bir"), (model.EditorBody, kit.Vault.Notes.Get(note.Id)!.Body));
+
+        model.EditorBody = "iki";
+        await model.DeleteTagCommand.ExecuteAsync(model.Tags.Single(t => t.Name == "iş"));
+        Assert.Equal(("iki", "iki"), (model.EditorBody, kit.Vault.Notes.Get(note.Id)!.Body));
+
+        model.EditorBody = "üç";
+        await model.DeleteNotebookCommand.ExecuteAsync(model.NotebookTree.Single());
+        model.EditorBody = "dört";
+        kit.Shell.AutoSaveTimer.Tick();
+        Note stored = kit.Vault.Notes.Get(note.Id)!;
+        Assert.Equal(("dört", null), (stored.Body, stored.NotebookId));
+    }
+
+    [Fact]
     public async Task Attachments_are_added_opened_saved_linked_and_removed()
     {
         using var kit = new ClientKit();
