@@ -228,7 +228,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private void LoadNotebooks()
     {
         string? selectedId = SelectedNotebook?.Id;
-        HashSet<string?> expanded = CollectExpanded(NotebookTree);
+        // On the first load the tree is empty and the set stays null, so every notebook starts
+        // expanded. After that only the nodes left open stay open, even when none are.
+        HashSet<string?>? expanded = NotebookTree.Count == 0 ? null : CollectExpanded(NotebookTree);
 
         NotebookTree.Clear();
         IReadOnlyList<Notebook> notebooks = _vault.Notebooks.GetAll();
@@ -289,7 +291,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private IEnumerable<NotebookNode> BuildNodes(string parentKey,
         Dictionary<string, List<Notebook>> byParent,
         Dictionary<string, int> counts,
-        HashSet<string?> expanded)
+        HashSet<string?>? expanded)
     {
         // A parent key with no entry ends the recursion. Root notebooks are grouped under ""
         // because a null ParentId is mapped to it.
@@ -302,7 +304,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 ParentId = notebook.ParentId,
                 Name = notebook.Name,
                 NoteCount = counts.GetValueOrDefault(notebook.Id),
-                IsExpanded = expanded.Count == 0 || expanded.Contains(notebook.Id)
+                IsExpanded = expanded == null || expanded.Contains(notebook.Id)
             };
             foreach (NotebookNode child in BuildNodes(notebook.Id, byParent, counts, expanded))
                 node.Children.Add(child);
@@ -830,8 +832,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             long tick = _vault.Database.ReadChangeTick();
             // A tick that has not moved means nothing changed in the database, so the costly
-            // reload of tree, tags, counts and list is skipped.
-            if (tick == _lastSeenChangeTick) return;
+            // reload of tree, tags, counts and list is skipped; only the edit lock's heartbeat runs.
+            if (tick == _lastSeenChangeTick)
+            {
+                RefreshEditLockIfDue();
+                return;
+            }
             _lastSeenChangeTick = tick;
 
             // The id and version are captured before the reloads, because ReloadNotes can change
@@ -869,8 +875,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             }
             else if (_currentNote != null)
             {
-                // The lock is refreshed only on ticks where the database changed. On quiet ticks
-                // this branch is skipped, so the heartbeat can go past LockHeartbeatEvery.
+                // Quiet ticks refresh the lock above; ticks where the database changed refresh it
+                // here, after the reloads.
                 RefreshEditLockIfDue();
             }
         }
@@ -1014,6 +1020,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             $"Çöp kutusundaki {count} not kalıcı olarak silinecek. Emin misin?", "Dikkat");
         if (!sure) return;
 
+        // The open note is saved and its lock released first, as a selection change would;
+        // clearing _currentNote below skips both.
+        SaveCurrentNote();
+        ReleaseCurrentLock();
         IReadOnlyList<string> gone = _vault.Notes.EmptyTrash();
         _vault.Attachments.DeleteBlobs(gone);
         Sync?.NoteChanged();
