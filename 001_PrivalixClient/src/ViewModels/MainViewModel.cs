@@ -1136,7 +1136,15 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // A name that is only '#' marks holds no tag; it is dropped like in ApplyTags, since Rename refuses it.
         if (name == null || name.Trim().TrimStart('#').Length == 0) return;
         SaveCurrentNote();
-        _vault.Tags.Rename(tag.Id, name);
+        try
+        {
+            _vault.Tags.Rename(tag.Id, name);
+        }
+        catch (InvalidOperationException ex)
+        {
+            await _shell.ErrorAsync(ex.Message, "Privalix");
+            return;
+        }
         RecordOwnWrite();
         LoadTags();
         ReloadNotes();

@@ -81,6 +81,16 @@ ORDER BY t.Name COLLATE NOCASE;");
             throw new ArgumentException("Etiket adı boş olamaz.", nameof(newName));
         }
 
+        // Another tag already under this name would break the unique fold, so the rename is refused.
+        using (var taken = conn.Cmd("SELECT COUNT(*) FROM Tags WHERE NameFold = $fold AND Id <> $id;")
+            .With("$fold", TurkishText.Fold(clean)).With("$id", id))
+        {
+            if (Convert.ToInt64(taken.ExecuteScalar()) > 0)
+            {
+                throw new InvalidOperationException($"\"#{clean}\" adında bir etiket zaten var.");
+            }
+        }
+
         using (var command = conn.Cmd("UPDATE Tags SET Name = $name, NameFold = $fold WHERE Id = $id;")
             .With("$name", clean).With("$fold", TurkishText.Fold(clean)).With("$id", id))
         {

@@ -190,6 +190,9 @@ public class MainViewModelJobTests
         kit.Shell.TextAnswers.Enqueue("yuva");
         await model.RenameTagCommand.ExecuteAsync(model.Tags.Single(t => t.Name == "ev"));
         Assert.Equal(("bir", "bir"), (model.EditorBody, kit.Vault.Notes.Get(note.Id)!.Body));
+        kit.Shell.TextAnswers.Enqueue("İŞ");
+        await model.RenameTagCommand.ExecuteAsync(model.Tags.Single(t => t.Name == "yuva"));
+        Assert.Equal(["\"#İŞ\" adında bir etiket zaten var."], kit.Shell.Messages);
 
         model.EditorBody = "iki";
         await model.DeleteTagCommand.ExecuteAsync(model.Tags.Single(t => t.Name == "iş"));
