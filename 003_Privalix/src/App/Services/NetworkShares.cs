@@ -253,9 +253,9 @@ public static partial class NetworkShares
             NoError or ErrorAlreadyAssigned or ErrorSessionCredentialConflict =>
                 new ConnectResult(ConnectOutcome.Connected, null, [], error),
             ErrorCancelled => new ConnectResult(ConnectOutcome.Cancelled, null, [], error),
-            ErrorAccessDenied or ErrorInvalidPassword or ErrorLogonFailure =>
+            ErrorAccessDenied or ErrorInvalidPassword or ErrorNoNetOrBadPath or ErrorLogonFailure =>
                 new ConnectResult(ConnectOutcome.WrongCredentials, "Kullanıcı adı veya parola kabul edilmedi.", [], error),
-            ErrorBadNetPath or ErrorBadNetName or ErrorNoNetOrBadPath or ErrorNoNetwork or ErrorNetworkUnreachable =>
+            ErrorBadNetPath or ErrorBadNetName or ErrorNoNetwork or ErrorNetworkUnreachable =>
                 new ConnectResult(ConnectOutcome.Unreachable, "Cihaza ulaşılamadı. Tailscale bağlı mı?", [], error),
             _ => new ConnectResult(ConnectOutcome.Failed, $"Bağlanılamadı (Windows hata kodu {error}).", [], error),
         };
