@@ -82,8 +82,9 @@ ORDER BY t.Name COLLATE NOCASE;");
         }
 
         // Another tag already under this name would break the unique fold, so the rename is refused.
+        var fold = TurkishText.Fold(clean);
         using (var taken = conn.Cmd("SELECT COUNT(*) FROM Tags WHERE NameFold = $fold AND Id <> $id;")
-            .With("$fold", TurkishText.Fold(clean)).With("$id", id))
+            .With("$fold", fold).With("$id", id))
         {
             if (Convert.ToInt64(taken.ExecuteScalar()) > 0)
             {
@@ -92,7 +93,7 @@ ORDER BY t.Name COLLATE NOCASE;");
         }
 
         using (var command = conn.Cmd("UPDATE Tags SET Name = $name, NameFold = $fold WHERE Id = $id;")
-            .With("$name", clean).With("$fold", TurkishText.Fold(clean)).With("$id", id))
+            .With("$name", clean).With("$fold", fold).With("$id", id))
         {
             command.ExecuteNonQuery();
         }
